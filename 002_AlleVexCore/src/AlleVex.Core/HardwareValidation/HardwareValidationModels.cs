@@ -1,5 +1,3 @@
-using AlleVex.Core.HardwareTest;
-
 namespace AlleVex.Core.HardwareValidation;
 
 public sealed class HardwareEvidence

@@ -1,5 +1,4 @@
 using System.Text;
-using AlleVex.Core.HardwareTest;
 
 namespace AlleVex.Core.HardwareValidation;
 

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text.Json;
-using AlleVex.Core.HardwareTest;
 
 namespace AlleVex.Core.HardwareValidation;
 

@@ -120,13 +120,13 @@ public sealed class MemoryValidationTest : IHardwareValidationTest
             EndedAt = DateTime.Now,
             ConfigurationId = context.Options.ConfigurationId,
             Status = failed ? HardwareTestStatus.Failed : status,
-            Classification = failed ? HardwareFindingClassification.ConfirmedHardwareFault : status == HardwareTestStatus.Passed ? HardwareFindingClassification.Pass : HardwareFindingClassification.TestInconclusive,
+            Classification = failed ? HardwareFindingClassification.LikelyHardwareFault : status == HardwareTestStatus.Passed ? HardwareFindingClassification.NoIssueDetected : HardwareFindingClassification.UnableToVerify,
             Workload = $"Eight full read/write patterns across {bytes / 1048576L:N0} MB allocated RAM",
             Intensity = "Bounded by measured available RAM",
             RunCount = checks.Count,
             VerifiedMismatches = mismatches.Count,
             Confidence = failed ? 85 : 0,
-            Reproducibility = failed ? HardwareReproducibility.DeterministicSingleRun : HardwareReproducibility.NotRun,
+            Reproducibility = failed ? HardwareReproducibility.Reproducible : HardwareReproducibility.NotApplicable,
             SafetyStopReason = status == HardwareTestStatus.SafetyStopped ? decision.Reason : "",
             Limitation = "Windows cannot validate memory occupied by the OS, drivers or other processes. A pass only covers the allocated blocks and this run."
         };

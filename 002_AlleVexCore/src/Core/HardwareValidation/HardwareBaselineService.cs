@@ -1,4 +1,3 @@
-using AlleVex.Core.Services;
 using System.Management;
 
 namespace AlleVex.Core.HardwareValidation;

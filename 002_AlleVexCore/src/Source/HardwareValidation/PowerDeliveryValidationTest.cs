@@ -19,10 +19,7 @@ public sealed class PowerDeliveryValidationTest : IHardwareValidationTest
     {
         token.ThrowIfCancellationRequested();
         if (_mode == PowerLoadMode.CpuOnly) return Task.FromResult(TestCompatibilityResult.Supported("Verified CPU-only load is available."));
-        if (!OpenClGpuBackend.TryCreate(out var backend, out var reason))
-            return Task.FromResult(TestCompatibilityResult.Unsupported(reason, "OpenCL GPU workload"));
-        backend?.Dispose();
-        return Task.FromResult(TestCompatibilityResult.Supported(reason));
+        return GpuCoreValidationTest.CheckOpenClAsync(token);
     }
 
     public async Task<HardwareTestResult> ExecuteAsync(HardwareTestContext context, IProgress<HardwareTestProgress> progress, CancellationToken token)
@@ -92,13 +89,13 @@ public sealed class PowerDeliveryValidationTest : IHardwareValidationTest
         finally { backend?.Dispose(); }
         var events = await new EventCorrelationEngine().CollectHardwareEventsAsync(started, DateTime.Now, TestId, context.SessionId, context.Options.ConfigurationId, token);
         var mismatchCount = cpuErrors.Count + (gpuResult?.Mismatches.Count ?? 0);
-        bool finding = mismatchCount > 0 || decision.ShouldStop || events.Any(e => e.Severity >= SafetySeverity.Warning);
+        bool finding = mismatchCount > 0 || decision.ShouldStop || events.Any(e => e.Severity >= HardwareEvidenceSeverity.Medium);
         var result = new HardwareTestResult
         {
             TestId = TestId, DisplayName = DisplayName, Component = Component, StartedAt = started, EndedAt = DateTime.Now,
             ConfigurationId = context.Options.ConfigurationId,
-            Status = decision.ShouldStop ? HardwareTestStatus.Stopped : finding ? HardwareTestStatus.UnstableOrFinding : HardwareTestStatus.Completed,
-            Classification = finding ? HardwareFindingClassification.Instability : HardwareFindingClassification.None,
+            Status = decision.ShouldStop ? HardwareTestStatus.SafetyStopped : finding ? HardwareTestStatus.Failed : HardwareTestStatus.Passed,
+            Classification = finding ? HardwareFindingClassification.SuspectedInstability : HardwareFindingClassification.NoIssueDetected,
             Workload = $"Real {_mode} workload with continuous safety telemetry",
             Intensity = _mode == PowerLoadMode.Combined ? "High combined load with explicit consent" : "Controlled component-only load",
             RunCount = 1,

@@ -118,7 +118,7 @@ public sealed class HardwareValidationCoordinator
 
     public Task<HardwareBaseline> DetectComponentsAsync(CancellationToken cancellationToken = default) => _baselineService.CaptureAsync(cancellationToken);
 
-    public string GetLatestReportPath() => _storage.GetLatestReportPath();
+    public string? GetLatestReportPath() => _storage.GetLatestReportPath();
 
     public ValidationActiveState? ReadActiveValidationState() => _storage.ReadActiveState();
 

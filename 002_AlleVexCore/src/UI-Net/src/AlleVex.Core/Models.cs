@@ -17,14 +17,19 @@ public enum HardwareFindingClassification
     PossibleIssue,
     SuspectedInstability,
     LikelyHardwareFault,
-    InternalToolFailure
+    InternalToolFailure,
+    SafetyStopped
 }
 
-public enum HardwareEvidenceKind { Observed, Inferred, Heuristic, Unavailable }
+public enum HardwareEvidenceKind { Observed, Inferred, Heuristic, Unavailable, Correlated, EvidenceAgainst }
 
 public enum HardwareEvidenceSeverity { Info, Low, Medium, High, Critical }
 
 public enum HardwareReproducibility { NotApplicable, NotReproduced, Intermittent, Reproducible }
+
+public enum HardwarePotentialCause { Unknown, CpuCore, GpuCoreHardware, GpuVram, SystemRam, StorageController, PsuOrPowerDelivery, CoolingSystem }
+
+public enum SafetyLevel { Normal, Warning, Throttle, EmergencyStop }
 
 public sealed class HardwareValidationOptions
 {

@@ -186,7 +186,7 @@ public sealed class SafetyDecision
     public string Reason { get; init; } = "";
     public List<SafetyTriggerRecord> Triggers { get; init; } = [];
 
-    public static SafetyDecision Continue(string reason, List<SafetyTriggerRecord>? triggers = null)
+    public static SafetyDecision Continue(string reason = "", List<SafetyTriggerRecord>? triggers = null)
         => new()
         {
             Level = SafetyLevel.Normal,
