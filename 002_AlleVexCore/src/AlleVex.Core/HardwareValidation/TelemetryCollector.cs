@@ -41,9 +41,9 @@ public sealed class TelemetryCollector : IDisposable
             return null;
         }
 
-        var memory = Read("Commit reserve", "GlobalMemoryStatusEx", () => { var status = new MemoryStatusEx { Length = (uint)Marshal.SizeOf<MemoryStatusEx>() }; return GlobalMemoryStatusEx(ref status) ? status : (MemoryStatusEx?)null; });
-        var gcMemory = GC.GetGCMemoryInfo();
-        providers["RAM"] = memory is null ? "GC memory info" : "GlobalMemoryStatusEx";
+        var memory = ReadSystemMemory();
+        providers["RAM"] = memory.Provider;
+        if (memory.CommitAvailableGb is null) { unavailable.Add("Commit reserve"); errors.Add($"Commit reserve: {memory.Error}"); }
         var power = Read("Battery", "GetSystemPowerStatus", () => GetSystemPowerStatus(out var status) ? status : (SystemPowerStatus?)null);
         var events = Read("Hardware events", "Windows Event Log", ReadEvents);
         int? problemDevices = Read("PnP devices", "PnP inventory", CountProblemDevices);
@@ -76,9 +76,9 @@ public sealed class TelemetryCollector : IDisposable
             GpuClockMhz = Sensor("GPU clock", "gpu/Clock"),
             NvmeTemperatureC = Sensor("NVMe temperature", "nvme/Temperature"),
             MinimumFanRpm = Sensor("Fan", "fan/Fan"),
-            SystemRamAvailableGb = memory is { } available ? Gb(available.AvailPhys) : Gb(gcMemory.TotalAvailableMemoryBytes - gcMemory.MemoryLoadBytes),
-            SystemRamUsedGb = memory is { } used ? Gb(used.TotalPhys - used.AvailPhys) : Gb(gcMemory.MemoryLoadBytes),
-            CommitAvailableGb = memory is { } commit ? Gb(commit.AvailPageFile) : null,
+            SystemRamAvailableGb = memory.AvailableGb,
+            SystemRamUsedGb = memory.UsedGb,
+            CommitAvailableGb = memory.CommitAvailableGb,
             DiskFreeGb = diskFree,
             SystemLatencyMs = latency.Elapsed.TotalMilliseconds,
             IsOnBattery = hasBattery ? power!.Value.AcLineStatus == 0 : power is null ? null : false,
@@ -99,6 +99,26 @@ public sealed class TelemetryCollector : IDisposable
     }
 
     public void Dispose() { }
+
+    internal sealed record SystemMemory(double AvailableGb, double UsedGb, double? CommitAvailableGb, double? CommitLimitGb, string Provider, string Error);
+
+    // Physical memory and commit from GlobalMemoryStatusEx; where it is missing, the portable GC view of the physical memory load.
+    internal static SystemMemory ReadSystemMemory()
+    {
+        var error = "";
+        try
+        {
+            var status = new MemoryStatusEx { Length = (uint)Marshal.SizeOf<MemoryStatusEx>() };
+            if (GlobalMemoryStatusEx(ref status))
+                return new(Gb(status.AvailPhys), Gb(status.TotalPhys - status.AvailPhys), Gb(status.AvailPageFile), Gb(status.TotalPageFile), "GlobalMemoryStatusEx", "");
+            error = $"GlobalMemoryStatusEx failed with error {Marshal.GetLastPInvokeError()}.";
+        }
+        catch (Exception ex) { error = FirstLine(ex); }
+        // The GC records the memory load at each collection; before the first one it reads zero.
+        if (GC.GetGCMemoryInfo().MemoryLoadBytes == 0) GC.Collect(0);
+        var info = GC.GetGCMemoryInfo();
+        return new(Gb(info.TotalAvailableMemoryBytes - info.MemoryLoadBytes), Gb(info.MemoryLoadBytes), null, null, "GC memory info", error);
+    }
 
     private static string FirstLine(Exception ex) => ex.Message.Split('\n')[0].Trim();
     private static double Gb(ulong bytes) => bytes / 1073741824d;
