@@ -1,0 +1,3 @@
+namespace AlleVex.Core.Helpers;
+
+public sealed record EventGroupCount<TKey, TValue>(TKey Key, TValue Count);
