@@ -23,7 +23,7 @@ public sealed class TelemetryCollector : IDisposable
     [DllImport("kernel32.dll", SetLastError = true)] private static extern bool GlobalMemoryStatusEx(ref MemoryStatusEx status);
     [DllImport("kernel32.dll", SetLastError = true)] private static extern bool GetSystemPowerStatus(out SystemPowerStatus status);
 
-    public async Task<HardwareTelemetrySnapshot> ReadAsync(CancellationToken token)
+    public Task<HardwareTelemetrySnapshot> ReadAsync(CancellationToken token)
     {
         token.ThrowIfCancellationRequested();
         var providers = new Dictionary<string, string>();
@@ -57,13 +57,14 @@ public sealed class TelemetryCollector : IDisposable
             if (sensors?.TryGetValue(key, out var value) == true) { providers[measurement] = "LibreHardwareMonitor/OpenHardwareMonitor WMI"; return value; }
             return fallback is null ? Read<double>(measurement, "", () => null) : Read(measurement, fallbackProvider, fallback);
         }
+        // A sleeping thread's wake-up delay: how long the OS keeps a ready thread waiting (thread-pool queueing is not counted).
         var latency = Stopwatch.StartNew();
-        await Task.Delay(1, token);
-        providers["System latency"] = "Stopwatch timer wake-up";
+        Thread.Sleep(1);
+        providers["System latency"] = "Stopwatch thread wake-up";
         unavailable.AddRange(["Throttling", "Performance drop", "Clock instability"]);
         var hasBattery = power is { } p && (p.BatteryFlag & 128) == 0 && p.BatteryFlag != 255;
 
-        return new HardwareTelemetrySnapshot
+        return Task.FromResult(new HardwareTelemetrySnapshot
         {
             Timestamp = DateTime.Now,
             CpuUsagePercent = cpuUsage,
@@ -95,7 +96,7 @@ public sealed class TelemetryCollector : IDisposable
             Providers = providers,
             UnavailableMeasurements = unavailable.Distinct().ToList(),
             Error = string.Join(" ", errors.Distinct())
-        };
+        });
     }
 
     public void Dispose() { }
