@@ -102,6 +102,6 @@ public sealed class StorageValidationTest : IHardwareValidationTest
         try { return new DirectoryInfo(root).EnumerateFiles("*", SearchOption.TopDirectoryOnly).Where(f => f.Length >= 1024 * 1024 && f.Length <= 256L * 1024 * 1024).OrderByDescending(f => f.Length).FirstOrDefault()?.FullName; }
         catch { return null; }
     }
-    static string FormatWmiValue(object? value) => value is Array array ? string.Join(",", array.Cast<object>()) : value?.ToString() ?? "Unavailable";
+    internal static string FormatWmiValue(object? value) => value is Array array ? string.Join(",", array.Cast<object>()) : value?.ToString() ?? "Unavailable";
     static string Value(ManagementObject item, string name, string unit) => item[name] is null ? "Unavailable" : $"{item[name]}{unit}";
 }

@@ -7,7 +7,7 @@ namespace AlleVex.Core.Scanners;
 
 public sealed class FileThreatScanner
 {
-    private static readonly string[] ExecutableExtensions =
+    internal static readonly string[] ExecutableExtensions =
     [
         ".exe", ".scr", ".com", ".bat", ".cmd", ".ps1", ".vbs", ".js",
         ".jse", ".wsf", ".msi", ".dll"
@@ -79,7 +79,7 @@ public sealed class FileThreatScanner
         }
     }
 
-    private static FileThreatSnapshot AnalyzeFile(string path)
+    internal static FileThreatSnapshot AnalyzeFile(string path)
     {
         try
         {
@@ -87,7 +87,7 @@ public sealed class FileThreatScanner
             var extension = info.Extension.ToLowerInvariant();
             var name = info.Name;
             var lowerName = name.ToLowerInvariant();
-            var lowerPath = info.FullName.ToLowerInvariant();
+            var lowerPath = ToRulePath(info.FullName);
             var directory = info.DirectoryName ?? "";
 
             if (IsKnownSimulationPath(lowerPath))
@@ -266,7 +266,7 @@ public sealed class FileThreatScanner
         };
     }
 
-    private static IEnumerable<string> GetScanDirectories()
+    internal static IEnumerable<string> GetScanDirectories()
     {
         var userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         var desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
@@ -285,7 +285,7 @@ public sealed class FileThreatScanner
         yield return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Microsoft", "Windows", "Start Menu", "Programs", "Startup");
     }
 
-    private static bool ShouldSkipDirectory(string path)
+    internal static bool ShouldSkipDirectory(string path)
     {
         var lower = path.ToLowerInvariant();
 
@@ -336,7 +336,7 @@ public sealed class FileThreatScanner
             lowerPath.Contains("dorderelsafesimulator");
     }
 
-    private static bool IsKnownSafePath(FileInfo info, string lowerPath, string lowerName)
+    internal static bool IsKnownSafePath(FileInfo info, string lowerPath, string lowerName)
     {
         if (new[]
         {
@@ -435,14 +435,17 @@ public sealed class FileThreatScanner
         }.Any(lowerPath.Contains);
     }
 
-    private static bool IsTempOrDownloadPath(string lowerPath)
+    /// <summary>Lower-case path with the platform separator written as '\', the form the path rules here match.</summary>
+    internal static string ToRulePath(string path) => path.ToLowerInvariant().Replace(Path.DirectorySeparatorChar, '\\');
+
+    internal static bool IsTempOrDownloadPath(string lowerPath)
     {
         return lowerPath.Contains("\\temp\\") ||
                lowerPath.Contains("\\tmp\\") ||
                lowerPath.Contains("\\downloads\\");
     }
 
-    private static bool HasDoubleExtension(string lowerName)
+    internal static bool HasDoubleExtension(string lowerName)
     {
         return new[]
         {
@@ -461,7 +464,7 @@ public sealed class FileThreatScanner
         }.Any(lowerName.Contains);
     }
 
-    private static bool LooksLikeFakeSystemFile(string lowerName, string lowerPath)
+    internal static bool LooksLikeFakeSystemFile(string lowerName, string lowerPath)
     {
         var fakeNames = new[]
         {
@@ -490,7 +493,7 @@ public sealed class FileThreatScanner
                !lowerPath.Contains("\\program files (x86)\\");
     }
 
-    private static DateTime? SafeDate(DateTime value)
+    internal static DateTime? SafeDate(DateTime value)
     {
         if (value <= DateTime.MinValue.AddYears(1))
             return null;
@@ -515,14 +518,14 @@ public sealed class FileThreatScanner
         };
     }
 
-    private sealed record NameAnalysis(bool IsRandomish, string Reason);
+    internal sealed record NameAnalysis(bool IsRandomish, string Reason);
 
-    private sealed record ScriptAnalysis(bool HasHighSignal, int Score, string Reason)
+    internal sealed record ScriptAnalysis(bool HasHighSignal, int Score, string Reason)
     {
         public static ScriptAnalysis Clean { get; } = new(false, 0, "");
     }
 
-    private sealed record FileMetadata(
+    internal sealed record FileMetadata(
         string Publisher,
         string CompanyName,
         string ProductName,
@@ -542,7 +545,7 @@ public sealed class FileThreatScanner
         return $"Verify whether this file is expected. If you do not recognize it, scan it with Microsoft Defender and check its publisher/signature before running it. Path: {path}";
     }
 
-    private static NameAnalysis AnalyzeName(string name)
+    internal static NameAnalysis AnalyzeName(string name)
     {
         if (string.IsNullOrWhiteSpace(name))
             return new NameAnalysis(false, "empty name");
@@ -603,7 +606,18 @@ public sealed class FileThreatScanner
             if (info.Length > 1024 * 1024)
                 return ScriptAnalysis.Clean;
 
-            var text = File.ReadAllText(info.FullName).ToLowerInvariant();
+            return AnalyzeScriptText(File.ReadAllText(info.FullName).ToLowerInvariant(), extension);
+        }
+        catch
+        {
+            return ScriptAnalysis.Clean;
+        }
+    }
+
+    internal static ScriptAnalysis AnalyzeScriptText(string text, string extension)
+    {
+        try
+        {
             var hits = new List<string>();
             var score = 0;
 
@@ -695,7 +709,7 @@ public sealed class FileThreatScanner
     private static bool ContainsAny(string text, params string[] terms)
         => terms.Any(term => text.Contains(term, StringComparison.OrdinalIgnoreCase));
 
-    private static FileMetadata ReadFileMetadata(FileInfo info)
+    internal static FileMetadata ReadFileMetadata(FileInfo info)
     {
         var publisher = "";
 

@@ -226,7 +226,7 @@ public sealed class ServiceScanner
         return highRiskTerms.Any(lowerPath.Contains);
     }
 
-    private static bool IsUserWritableLocation(string lowerPath)
+    internal static bool IsUserWritableLocation(string lowerPath)
     {
         var userWritableTerms = new[]
         {
@@ -240,7 +240,7 @@ public sealed class ServiceScanner
         return userWritableTerms.Any(lowerPath.Contains);
     }
 
-    private static bool ContainsSuspiciousTerms(string value)
+    internal static bool ContainsSuspiciousTerms(string value)
     {
         var terms = new[]
         {

@@ -33,7 +33,7 @@ public sealed class StartupScanner
             .ToList());
     }
 
-    private static void ReadRunKey(
+    internal static void ReadRunKey(
         List<StartupEntrySnapshot> entries,
         RegistryKey root,
         string subKeyPath,
@@ -69,7 +69,7 @@ public sealed class StartupScanner
         }
     }
 
-    private static SuspicionResult AnalyzeStartupCommand(
+    internal static SuspicionResult AnalyzeStartupCommand(
         string name,
         string command)
     {
@@ -97,6 +97,25 @@ public sealed class StartupScanner
                 "Startup entry launches from Temp or Downloads. This is a high-risk persistence pattern.");
         }
 
+        if (UsesAbusedLaunchTool(lowerCommand))
+        {
+            return new SuspicionResult(
+                true,
+                "Startup command uses scripting or system execution tools often abused by malware.");
+        }
+
+        if (UsesRundll32FromAppData(lowerCommand))
+        {
+            return new SuspicionResult(
+                true,
+                "Startup entry uses rundll32 with a user-writable AppData path.");
+        }
+
+        return new SuspicionResult(false, "");
+    }
+
+    internal static bool UsesAbusedLaunchTool(string lowerCommand)
+    {
         var suspiciousLaunchTerms = new[]
         {
             "powershell -enc",
@@ -110,22 +129,13 @@ public sealed class StartupScanner
             "regsvr32"
         };
 
-        if (suspiciousLaunchTerms.Any(lowerCommand.Contains))
-        {
-            return new SuspicionResult(
-                true,
-                "Startup command uses scripting or system execution tools often abused by malware.");
-        }
+        return suspiciousLaunchTerms.Any(lowerCommand.Contains);
+    }
 
-        if (lowerCommand.Contains("rundll32") &&
-            lowerCommand.Contains(@"\appdata\"))
-        {
-            return new SuspicionResult(
-                true,
-                "Startup entry uses rundll32 with a user-writable AppData path.");
-        }
-
-        return new SuspicionResult(false, "");
+    internal static bool UsesRundll32FromAppData(string lowerCommand)
+    {
+        return lowerCommand.Contains("rundll32") &&
+               lowerCommand.Contains(@"\appdata\");
     }
 
     private static bool IsKnownLegitStartup(
@@ -154,7 +164,7 @@ public sealed class StartupScanner
             lowerCommand.Contains(pattern.Item2));
     }
 
-    private sealed record SuspicionResult(
+    internal sealed record SuspicionResult(
         bool IsSuspicious,
         string Reason);
 }
