@@ -97,7 +97,7 @@ public sealed class HealthReportService
         var hardwareDiagnostics = await _hardwareDiagnosticsScanner.ScanAsync(system, stabilityEvents, temperatures, driverIssues, physicalDisks);
 
         ReportProgress(progress, 22, 25, "Checking Windows integrity options", "Preparing safe SFC, DISM, driverquery and pnputil diagnostics without running repairs...");
-        var windowsIntegrity = await _windowsIntegrityScanner.ScanAsync(runReadOnlyChecks: false);
+        var windowsIntegrity = await _windowsIntegrityScanner.ScanAsync(executeSafeChecks: false);
         ReportProgress(progress, 23, 25, "Reading Monitoring Mode", "Checking bounded telemetry ring buffer and abnormal previous session state...");
         var monitoring = _monitoringModeService.ReadLastSession();
         var securityWatchAlerts = _monitoringModeService.ReadSecurityWatchAlerts();
