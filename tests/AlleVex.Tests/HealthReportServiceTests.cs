@@ -18,7 +18,7 @@ public class HealthReportServiceTests
         var service = new HealthReportService();
 
         var clean = await service.CreateReportAsync();
-        Assert.DoesNotContain(clean.Issues, i => i.Description.Contains(downloads) || i.Description.Contains(script));
+        Assert.DoesNotContain(clean.Issues, i => new[] { fakeSystemName, script, program }.Any(i.Description.Contains));
 
         Directory.CreateDirectory(downloads);
         File.WriteAllBytes(fakeSystemName, new byte[4096]);

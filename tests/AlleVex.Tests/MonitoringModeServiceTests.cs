@@ -17,7 +17,7 @@ public class MonitoringModeServiceTests
         var incidentId = "incident-test-" + Guid.NewGuid().ToString("N");
         var first = new MonitoringModeService();
         first.StartSession("WindowsService");
-        var samples = Enumerable.Range(0, 3).Select(_ => { Thread.Sleep(300); return first.CaptureSingleSample("WindowsService"); }).ToList();
+        var samples = Enumerable.Range(0, 3).Select(_ => { Thread.Sleep(1100); return first.CaptureSingleSample("WindowsService"); }).ToList();
         first.SaveIncidentReport(incidentId, "{}", "text");
 
         Assert.Null(samples[0].CpuUsagePercent);

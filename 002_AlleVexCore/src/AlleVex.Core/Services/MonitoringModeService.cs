@@ -42,7 +42,7 @@ public sealed class MonitoringModeService
     private static string SessionPath => Path.Combine(GetMonitoringFolder(), "session.json");
     private static string PreviousSessionPath => Path.Combine(GetMonitoringFolder(), "previous-session.json");
     private static string HeartbeatPath => Path.Combine(GetMonitoringFolder(), "heartbeat.json");
-    private static string SecurityWatchAlertsPath => Path.Combine(GetMonitoringFolder(), "security-watch-alerts.json");
+    internal static string SecurityWatchAlertsPath => Path.Combine(GetMonitoringFolder(), "security-watch-alerts.json");
 
     public bool WasPreviousSessionAbrupt() => ReadJson<SessionRecord>(SessionPath) is { EndedCleanly: false };
 
@@ -123,7 +123,8 @@ public sealed class MonitoringModeService
 
             using var self = Process.GetCurrentProcess();
             var ownCpu = self.TotalProcessorTime;
-            var hasBaseline = elapsed > TimeSpan.Zero && _previousCpuTimes.Count > 0;
+            // CPU time deltas over less than a second (two captures at once) say nothing; such a sample keeps the older baseline.
+            var hasBaseline = elapsed >= TimeSpan.FromSeconds(1) && _previousCpuTimes.Count > 0;
             var topCpu = processes.OrderByDescending(p => p.CpuPercent).FirstOrDefault();
             var topExternal = processes.Where(p => !OwnProcessNames.Contains(p.Name, StringComparer.OrdinalIgnoreCase)).OrderByDescending(p => p.CpuPercent).FirstOrDefault();
             var topMemory = processes.OrderByDescending(p => p.WorkingSetMb).ToList();
@@ -136,7 +137,7 @@ public sealed class MonitoringModeService
                 CpuUsagePercent = hasBaseline ? Math.Round(Math.Min(100, processes.Sum(p => p.CpuPercent)), 1) : null,
                 CpuUsageReliable = hasBaseline && unreadable == 0,
                 CpuUsageProvider = "Process CPU time deltas",
-                CpuUsageReliabilityDetail = !hasBaseline ? "First sample: no previous CPU times to compare yet."
+                CpuUsageReliabilityDetail = !hasBaseline ? "No earlier sample at least a second old to compare CPU times with yet."
                     : unreadable == 0 ? $"All {processes.Count} processes were readable." : $"{unreadable} of {processes.Count + unreadable} processes could not be read; their CPU time is missing.",
                 RamUsageGb = memory.UsedGb,
                 AvailableRamGb = memory.AvailableGb,
@@ -148,13 +149,16 @@ public sealed class MonitoringModeService
                 TopCpuProcess = hasBaseline && topCpu.Name is not null ? $"{topCpu.Name} ({topCpu.CpuPercent:0.#}%)" : "",
                 TopExternalCpuProcess = hasBaseline && topExternal.Name is not null ? $"{topExternal.Name} ({topExternal.CpuPercent:0.#}%)" : "",
                 TopMemoryProcess = topMemory.Count > 0 ? $"{topMemory[0].Name} ({topMemory[0].WorkingSetMb:0} MB)" : "",
-                GarretoMonitoringOverheadPercent = elapsed > TimeSpan.Zero ? Math.Round((ownCpu - _previousOwnCpu).TotalMilliseconds / elapsed.TotalMilliseconds / cores * 100, 2) : null,
+                GarretoMonitoringOverheadPercent = hasBaseline ? Math.Round((ownCpu - _previousOwnCpu).TotalMilliseconds / elapsed.TotalMilliseconds / cores * 100, 2) : null,
                 SystemUptime = TimeSpan.FromMilliseconds(Environment.TickCount64),
                 SampleIntervalMilliseconds = IntervalSeconds * 1000
             };
-            _previousCpuTimes = cpuTimes;
-            _previousOwnCpu = ownCpu;
-            _previousSampleAt = now;
+            if (hasBaseline || _previousCpuTimes.Count == 0)
+            {
+                _previousCpuTimes = cpuTimes;
+                _previousOwnCpu = ownCpu;
+                _previousSampleAt = now;
+            }
 
             Directory.CreateDirectory(GetMonitoringFolder());
             var lines = ReadLines(GetRingBufferPath());
@@ -264,7 +268,8 @@ public sealed class MonitoringModeService
 
     private static void WriteJson<T>(string path, T value) => WriteAllText(path, JsonSerializer.Serialize(value, JsonOptions));
 
-    private static void WriteAllText(string path, string text)
+    // Written beside the target and moved over it, so a reader in another process never sees half a file.
+    internal static void WriteAllText(string path, string text)
     {
         var temp = $"{path}.{Environment.ProcessId}.tmp";
         File.WriteAllText(temp, text);

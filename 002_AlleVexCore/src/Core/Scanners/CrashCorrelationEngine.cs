@@ -763,7 +763,7 @@ public sealed class CrashCorrelationEngine
             .Any(t => text.Contains(t, StringComparison.OrdinalIgnoreCase));
     }
 
-    private static List<DumpFileSnapshot> FindDumpFiles()
+    internal static List<DumpFileSnapshot> FindDumpFiles()
     {
         var candidates = new List<string>();
 
