@@ -18,7 +18,7 @@ public class MonitorWorkerTests
         previous.StartSession("WindowsService");
         previous.MarkCleanExit();
         var started = DateTime.Now;
-        var incidentsBefore = Directory.GetFiles(ServicePaths.IncidentFolder, "incident-*").Length;
+        var incidentsBefore = Directory.GetFiles(ServicePaths.IncidentFolder, "incident-2*").Length;
 
         using (var worker = new MonitorWorker())
         {
@@ -41,7 +41,7 @@ public class MonitorWorkerTests
         Assert.True(File.GetLastWriteTime(Monitoring("machine-evidence.json")) >= started);
         Assert.True(File.GetLastWriteTime(Monitoring("crash-artifacts.json")) >= started);
         Assert.False(new MonitoringModeService().WasPreviousSessionAbrupt());
-        Assert.Equal(incidentsBefore, Directory.GetFiles(ServicePaths.IncidentFolder, "incident-*").Length);
+        Assert.Equal(incidentsBefore, Directory.GetFiles(ServicePaths.IncidentFolder, "incident-2*").Length);
     }
 
     [Fact]

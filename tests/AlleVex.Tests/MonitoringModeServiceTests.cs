@@ -42,8 +42,11 @@ public class MonitoringModeServiceTests
 
         restarted.ClearHistory();
         Assert.Empty(new MonitoringModeService().ReadRecentSamples());
-        Assert.True(File.Exists(Path.Combine(MonitoringModeService.GetIncidentFolder(), incidentId + ".json")));
-        Assert.True(File.Exists(Path.Combine(MonitoringModeService.GetIncidentFolder(), incidentId + ".txt")));
+        foreach (var saved in new[] { incidentId + ".json", incidentId + ".txt" })
+        {
+            Assert.True(File.Exists(Path.Combine(MonitoringModeService.GetIncidentFolder(), saved)));
+            File.Delete(Path.Combine(MonitoringModeService.GetIncidentFolder(), saved));
+        }
     }
 
     [Fact]

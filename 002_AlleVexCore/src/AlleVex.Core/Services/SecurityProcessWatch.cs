@@ -22,32 +22,9 @@ public sealed class SecurityProcessWatch
         {
             var now = DateTime.Now;
             var previous = new MonitoringModeService().ReadSecurityWatchAlerts().ToDictionary(a => a.AlertId);
-            var seen = new Dictionary<string, SecurityWatchAlertSnapshot>();
-            foreach (var process in suspicious)
-            {
-                var id = AlertId(process);
-                if (seen.ContainsKey(id)) continue;
-                previous.TryGetValue(id, out var earlier);
-                seen[id] = new SecurityWatchAlertSnapshot
-                {
-                    AlertId = id,
-                    FirstSeen = earlier?.FirstSeen ?? now,
-                    LastSeen = now,
-                    SeenCount = (earlier?.SeenCount ?? 0) + 1,
-                    ProcessId = process.ProcessId,
-                    ProcessName = process.Name,
-                    FilePath = process.FilePath,
-                    CommandLine = process.CommandLine,
-                    ParentProcessName = process.ParentProcessName,
-                    Reason = process.SuspicionReason,
-                    IsActive = true,
-                    UserNotified = earlier?.UserNotified ?? false,
-                    LastNotified = earlier?.LastNotified
-                };
-            }
-
-            var alerts = seen.Values
-                .Concat(previous.Values.Where(a => !seen.ContainsKey(a.AlertId)).Select(a => a.IsActive ? Inactive(a) : a))
+            var running = suspicious.GroupBy(AlertId).ToDictionary(g => g.Key, g => g.First());
+            var alerts = running.Keys.Union(previous.Keys)
+                .Select(id => Alert(id, previous.GetValueOrDefault(id), running.GetValueOrDefault(id), now))
                 .OrderByDescending(a => a.LastSeen)
                 .ToList();
             Directory.CreateDirectory(MonitoringModeService.GetMonitoringFolder());
@@ -62,21 +39,22 @@ public sealed class SecurityProcessWatch
         return "watch-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(key)))[..16].ToLowerInvariant();
     }
 
-    private static SecurityWatchAlertSnapshot Inactive(SecurityWatchAlertSnapshot alert) => new()
+    // The alert's state after this tick: seen again while running, kept but inactive once the process is gone.
+    private static SecurityWatchAlertSnapshot Alert(string id, SecurityWatchAlertSnapshot? earlier, ProcessSnapshot? running, DateTime now) => new()
     {
-        AlertId = alert.AlertId,
-        FirstSeen = alert.FirstSeen,
-        LastSeen = alert.LastSeen,
-        SeenCount = alert.SeenCount,
-        ProcessId = alert.ProcessId,
-        ProcessName = alert.ProcessName,
-        FilePath = alert.FilePath,
-        CommandLine = alert.CommandLine,
-        ParentProcessName = alert.ParentProcessName,
-        Reason = alert.Reason,
-        Severity = alert.Severity,
-        IsActive = false,
-        UserNotified = alert.UserNotified,
-        LastNotified = alert.LastNotified
+        AlertId = id,
+        FirstSeen = earlier?.FirstSeen ?? now,
+        LastSeen = running is null ? earlier!.LastSeen : now,
+        SeenCount = (earlier?.SeenCount ?? 0) + (running is null ? 0 : 1),
+        ProcessId = running?.ProcessId ?? earlier!.ProcessId,
+        ProcessName = running?.Name ?? earlier!.ProcessName,
+        FilePath = running?.FilePath ?? earlier!.FilePath,
+        CommandLine = running?.CommandLine ?? earlier!.CommandLine,
+        ParentProcessName = running?.ParentProcessName ?? earlier!.ParentProcessName,
+        Reason = running?.SuspicionReason ?? earlier!.Reason,
+        Severity = earlier?.Severity ?? "Warning",
+        IsActive = running is not null,
+        UserNotified = earlier?.UserNotified ?? false,
+        LastNotified = earlier?.LastNotified
     };
 }
