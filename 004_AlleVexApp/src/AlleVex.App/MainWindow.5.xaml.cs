@@ -8,9 +8,6 @@ namespace AlleVex.App;
 
 public partial class MainWindow : Window
 {
-    private const string MonitorServiceName = "AlleVex.MonitorService";
-    private const string AppRunValueName = "AlleVex";
-
     private static void AppendSuspiciousFiles(StringBuilder builder, HealthReport report)
     {
         var findings = report.FileThreats.Where(f => f.IsSuspicious).Take(60).ToList();

@@ -14,10 +14,12 @@ public partial class MainWindow : Window
     private static readonly Brush InactiveTextBrush = new SolidColorBrush(Color.FromRgb(214, 211, 203));
     private sealed partial class HardwareCategoryOption
     {
+        public static readonly HardwareCategoryOption None = new("None", Array.Empty<string>(), null);
+
         public HardwareCategoryOption(
             string label,
             IReadOnlyList<string> testIds,
-            HardwareTestDescriptor descriptor)
+            HardwareTestDescriptor? descriptor)
         {
             Label = label;
             TestIds = testIds;
@@ -28,7 +30,7 @@ public partial class MainWindow : Window
 
         public IReadOnlyList<string> TestIds { get; }
 
-        public HardwareTestDescriptor Descriptor { get; }
+        public HardwareTestDescriptor? Descriptor { get; }
     }
 
     private static string ExtractDefenderResource(string message)

@@ -27,6 +27,7 @@ public partial class MainWindow : Window
     private readonly DiagnosticReportArchiveService _reportArchiveService = new();
     private readonly MonitoringModeService _monitoringModeService = new();
     private readonly StartupActionService _startupActionService = new();
+    private readonly AlleVex.Core.Diagnostics.RootCauseService _rootCauseService = new();
     private readonly DispatcherTimer _monitoringTimer = new();
     private AppRelease? _availableRelease;
     private bool _checkingUpdates;
@@ -124,6 +125,17 @@ public partial class MainWindow : Window
         }
 
         return LogicalTreeHelper.GetParent(source);
+    }
+
+    // The element itself or its nearest ancestor of type T.
+    private static T? FindVisualParent<T>(DependencyObject? child) where T : DependencyObject
+    {
+        while (child is not null && child is not T)
+        {
+            child = GetParent(child);
+        }
+
+        return child as T;
     }
 
     private void RefreshEventEvidenceStatus()

@@ -10,10 +10,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using System.Text.Json;
-using AlleVex.Core.Localization;
 using AlleVex.Core.Models;
-using AlleVex.Core.Scanning;
-using AlleVex.Core.Knowledge;
 
 namespace AlleVex.App;
 

@@ -117,7 +117,7 @@ public partial class MainWindow : Window
         DisableStartupImpactButton.Content = "Disabling...";
         try
         {
-            var result = await System.Threading.Tasks.Task.Run(() => _startupActionService.Disable(impact));
+            var result = await _startupActionService.DisableAsync(impact);
             if (_lastReport is not null)
                 ApplyReportToUi(_rootCauseService.AddToReport(_lastReport));
             else
@@ -222,8 +222,7 @@ public partial class MainWindow : Window
             $"{crash.DumpFiles.Count} dump(s), {crash.ReliabilityEvents.Count} Reliability record(s), {report.StabilityEvents.Count} stability event(s).";
 
         var hasUncertainReset = crash.Incidents.Any(i =>
-            i.IncidentType == CrashIncidentType.UnexpectedReboot ||
-            i.IncidentType == CrashIncidentType.PowerLoss);
+            i.IncidentType == CrashIncidentType.SuddenPowerLoss);
         var monitoringActive = report.Monitoring.IsConfigured || report.Monitoring.MaxSamples > 0 || report.Monitoring.LastSampleBeforeShutdown is not null;
 
         CrashNextMoveText.Text = hasUncertainReset && !monitoringActive
@@ -264,7 +263,7 @@ public partial class MainWindow : Window
         }
 
         var ok = MessageBox.Show(
-            $"Restore {item.ItemName} to startup?\n\nSource: {item.Source}\n\nGarreto writes the saved original value back and verifies it by reading the item again.",
+            $"Restore {item.Name} to startup?\n\nSource: {item.Source}\n\nGarreto writes the saved original value back and verifies it by reading the item again.",
             "Restore startup item", MessageBoxButton.OKCancel, MessageBoxImage.Warning);
         if (ok != MessageBoxResult.OK)
             return;
@@ -277,7 +276,7 @@ public partial class MainWindow : Window
         CreateRestorePointButton.Content = "Creating restore point...";
         try
         {
-            var result = await System.Threading.Tasks.Task.Run(() => _startupActionService.Restore(item));
+            var result = await _startupActionService.RestoreAsync(item);
             if (_lastReport is not null)
                 ApplyReportToUi(_rootCauseService.AddRestoreVerificationToReport(_rootCauseService.AddToReport(_lastReport), result.Success));
             else
@@ -498,30 +497,24 @@ public partial class MainWindow : Window
             HardwareValidationProfile.Quick,
             new List<HardwareComponent>(),
             "Quick Validation",
-            "This will run short CPU, RAM, storage, GPU compatibility and thermal telemetry checks. The PC may become slower briefly. The result does not automatically prove physical damage.",
-            includeStorage: false,
-            abortOnThermal: false);
+            "This will run short CPU, RAM, storage, GPU compatibility and thermal telemetry checks. The PC may become slower briefly. The result does not automatically prove physical damage.");
     }
 
     private async void HardwareCpuButton_Click(object sender, RoutedEventArgs e)
     {
         await StartHardwareValidationAsync(
-            HardwareValidationProfile.Full,
-            new List<HardwareComponent> { HardwareComponent.Cpu },
+            HardwareValidationProfile.Custom,
+            new List<HardwareComponent> { HardwareComponent.CpuCore },
             "CPU Validation",
-            "This will run deterministic CPU calculations and verify their results. Close unsaved work before continuing.",
-            includeStorage: false,
-            abortOnThermal: false);
+            "This will run deterministic CPU calculations and verify their results. Close unsaved work before continuing.");
     }
 
     private async void HardwareMemoryButton_Click(object sender, RoutedEventArgs e)
     {
         await StartHardwareValidationAsync(
-            HardwareValidationProfile.Full,
-            new List<HardwareComponent> { HardwareComponent.Ram },
+            HardwareValidationProfile.Custom,
+            new List<HardwareComponent> { HardwareComponent.SystemRam },
             "Memory Validation",
-            "This will allocate a safe portion of free RAM and verify deterministic memory patterns. It cannot test memory already used by Windows.",
-            includeStorage: false,
-            abortOnThermal: false);
+            "This will allocate a safe portion of free RAM and verify deterministic memory patterns. It cannot test memory already used by Windows.");
     }
 }

@@ -25,7 +25,7 @@ public partial class MainWindow : Window
             MessageBoxImage.Question) == MessageBoxResult.Yes;
 
         await StartHardwareValidationAsync(
-            AlleVex.Core.HardwareValidation.HardwareValidationProfile.Targeted,
+            AlleVex.Core.HardwareValidation.HardwareValidationProfile.Custom,
             new List<AlleVex.Core.HardwareValidation.HardwareComponent>
             {
                 AlleVex.Core.HardwareValidation.HardwareComponent.Storage,
@@ -38,10 +38,10 @@ public partial class MainWindow : Window
     private async void HardwareGpuButton_Click(object sender, RoutedEventArgs e)
     {
         await StartHardwareValidationAsync(
-            AlleVex.Core.HardwareValidation.HardwareValidationProfile.Targeted,
+            AlleVex.Core.HardwareValidation.HardwareValidationProfile.Custom,
             new List<AlleVex.Core.HardwareValidation.HardwareComponent>
             {
-                AlleVex.Core.HardwareValidation.HardwareComponent.Gpu,
+                AlleVex.Core.HardwareValidation.HardwareComponent.GpuCore,
             },
             "GPU Validation",
             "This checks whether a supported deterministic GPU validation backend is available. Unsupported GPU tests return Unable to verify instead of a false pass/fail.");
@@ -50,10 +50,10 @@ public partial class MainWindow : Window
     private async void HardwareVramButton_Click(object sender, RoutedEventArgs e)
     {
         await StartHardwareValidationAsync(
-            AlleVex.Core.HardwareValidation.HardwareValidationProfile.Targeted,
+            AlleVex.Core.HardwareValidation.HardwareValidationProfile.Custom,
             new List<AlleVex.Core.HardwareValidation.HardwareComponent>
             {
-                AlleVex.Core.HardwareValidation.HardwareComponent.Vram,
+                AlleVex.Core.HardwareValidation.HardwareComponent.GpuVram,
             },
             "VRAM Validation",
             "This checks whether a supported VRAM pattern/readback backend is available. Unsupported VRAM tests return Unable to verify instead of a false pass/fail.");
@@ -62,7 +62,7 @@ public partial class MainWindow : Window
     private async void HardwareThermalButton_Click(object sender, RoutedEventArgs e)
     {
         await StartHardwareValidationAsync(
-            AlleVex.Core.HardwareValidation.HardwareValidationProfile.Targeted,
+            AlleVex.Core.HardwareValidation.HardwareValidationProfile.Custom,
             new List<AlleVex.Core.HardwareValidation.HardwareComponent>
             {
                 AlleVex.Core.HardwareValidation.HardwareComponent.Thermal,
@@ -85,7 +85,7 @@ public partial class MainWindow : Window
         }
 
         await StartHardwareValidationAsync(
-            AlleVex.Core.HardwareValidation.HardwareValidationProfile.Targeted,
+            AlleVex.Core.HardwareValidation.HardwareValidationProfile.Custom,
             new List<AlleVex.Core.HardwareValidation.HardwareComponent>
             {
                 AlleVex.Core.HardwareValidation.HardwareComponent.PowerDelivery,
@@ -165,10 +165,10 @@ public partial class MainWindow : Window
             Profile = profile,
             Components = components,
             SelectedTestIds = selectedTestIds ?? new List<string>(),
-            DurationMinutes = profile == AlleVex.Core.HardwareValidation.HardwareValidationProfile.Safe ? 5 : 20,
-            RepeatCount = profile == AlleVex.Core.HardwareValidation.HardwareValidationProfile.Deep ? 3 : 1,
-            RamAllocationPercent = profile == AlleVex.Core.HardwareValidation.HardwareValidationProfile.Safe ? 10 : 40,
-            VramAllocationPercent = profile == AlleVex.Core.HardwareValidation.HardwareValidationProfile.Safe ? 25 : 50,
+            DurationMinutes = profile == AlleVex.Core.HardwareValidation.HardwareValidationProfile.Quick ? 5 : 20,
+            RepeatCount = profile == AlleVex.Core.HardwareValidation.HardwareValidationProfile.Extended ? 3 : 1,
+            RamAllocationPercent = profile == AlleVex.Core.HardwareValidation.HardwareValidationProfile.Quick ? 10 : 40,
+            VramAllocationPercent = profile == AlleVex.Core.HardwareValidation.HardwareValidationProfile.Quick ? 25 : 50,
             AllowStorageWriteTest = allowStorageWrite,
             AllowCombinedCpuGpuPowerTest = allowCombinedPower,
             RequireIsolatedWorker = true,

@@ -170,15 +170,15 @@ public partial class MainWindow
         var rows = new List<CrashEvidenceRow>();
         rows.AddRange(crash.DumpFiles.Take(12).Select(file => new CrashEvidenceRow
         {
-            Time = file.CreatedAt?.ToString("yyyy-MM-dd HH:mm:ss") ?? "unknown",
-            Source = file.IsMinidump ? "minidump" : "dump",
-            Evidence = SafeTrim($"{file.FileName} | {file.BugCheckCode}", 160)
+            Time = file.ModifiedAt?.ToString("yyyy-MM-dd HH:mm:ss") ?? "unknown",
+            Source = file.DumpKind == "Minidump" ? "minidump" : "dump",
+            Evidence = SafeTrim($"{System.IO.Path.GetFileName(file.Path)} | {file.CorrelationStatus}", 160)
         }));
         rows.AddRange(crash.ReliabilityEvents.Take(12).Select(record => new CrashEvidenceRow
         {
-            Time = record.TimeCreated.ToString("yyyy-MM-dd HH:mm:ss"),
-            Source = record.Source,
-            Evidence = SafeTrim(record.Product ?? record.Message, 180)
+            Time = record.TimeCreated?.ToString("yyyy-MM-dd HH:mm:ss") ?? "unknown",
+            Source = record.SourceName,
+            Evidence = SafeTrim(string.IsNullOrWhiteSpace(record.ProductName) ? record.Summary : record.ProductName, 180)
         }));
         return rows.OrderByDescending(row => row.Time).ToList();
     }

@@ -14,7 +14,6 @@ using System.Windows.Media.Animation;
 using AlleVex.Core.Services;
 using AlleVex.Core.Models;
 using AlleVex.Core.Helpers;
-using AlleVex.Core.Interop;
 using AlleVex.Core.HardwareValidation;
 namespace AlleVex.App;
 
@@ -25,6 +24,23 @@ public partial class MainWindow : Window
 {
 	private sealed partial class MainWindowFilters
 	{
+		internal static readonly MainWindowFilters Instance = new MainWindowFilters();
+
+		internal bool HasTests(HardwareCategoryOption option)
+		{
+			return option.TestIds.Count > 0;
+		}
+
+		internal IEnumerable<string> GetTestIds(HardwareCategoryOption option)
+		{
+			return option.TestIds;
+		}
+
+		internal string FormatCategoryLabel(HardwareCategoryOption option)
+		{
+			return "- " + option.Label;
+		}
+
 		internal EventGroupCount<string, int> BuildKeyCount(IGrouping<string, EventLogSnapshot> g)
 		{
 			return new EventGroupCount<string, int>(g.Key, g.Count());
