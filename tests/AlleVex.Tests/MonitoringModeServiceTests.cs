@@ -50,20 +50,23 @@ public class MonitoringModeServiceTests
     }
 
     [Fact]
-    public void The_ring_buffer_keeps_only_the_newest_samples()
+    public void The_ring_buffer_is_trimmed_to_the_newest_samples_once_it_is_full()
     {
         var service = new MonitoringModeService();
         service.StartSession("WindowsService");
         var oldest = DateTime.Now.AddHours(-3);
-        File.WriteAllLines(MonitoringModeService.GetRingBufferPath(), Enumerable.Range(0, MonitoringModeService.MaxSamples)
+        var full = MonitoringModeService.MaxSamples + MonitoringModeService.MaxSamples / 10;
+        File.WriteAllLines(MonitoringModeService.GetRingBufferPath(), Enumerable.Range(0, full)
             .Select(i => JsonSerializer.Serialize(new MonitoringTelemetrySnapshot { Timestamp = oldest.AddSeconds(i * 5) })));
 
         var sample = service.CaptureSingleSample("WindowsService");
 
         var lines = File.ReadAllLines(MonitoringModeService.GetRingBufferPath()).Where(l => l.Length > 0).ToList();
         Assert.Equal(MonitoringModeService.MaxSamples, lines.Count);
-        Assert.Equal(oldest.AddSeconds(5), JsonSerializer.Deserialize<MonitoringTelemetrySnapshot>(lines[0])!.Timestamp);
+        Assert.Equal(oldest.AddSeconds((full + 1 - MonitoringModeService.MaxSamples) * 5), JsonSerializer.Deserialize<MonitoringTelemetrySnapshot>(lines[0])!.Timestamp);
         Assert.Equal(sample.Timestamp, JsonSerializer.Deserialize<MonitoringTelemetrySnapshot>(lines[^1])!.Timestamp);
+        service.CaptureSingleSample("WindowsService");
+        Assert.Equal(MonitoringModeService.MaxSamples + 1, File.ReadAllLines(MonitoringModeService.GetRingBufferPath()).Length);
     }
 
     [Fact]

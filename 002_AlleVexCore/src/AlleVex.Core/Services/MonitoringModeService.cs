@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Reflection;
+using System.Text;
 using System.Text.Json;
 using AlleVex.Core.HardwareValidation;
 using AlleVex.Core.Models;
@@ -161,9 +162,7 @@ public sealed class MonitoringModeService
             }
 
             Directory.CreateDirectory(GetMonitoringFolder());
-            var lines = ReadLines(GetRingBufferPath());
-            lines.Add(JsonSerializer.Serialize(sample));
-            WriteAllText(GetRingBufferPath(), string.Join(Environment.NewLine, lines.Skip(Math.Max(0, lines.Count - MaxSamples))) + Environment.NewLine);
+            AppendToRingBuffer(JsonSerializer.Serialize(sample));
 
             // Re-read the record: another process may have marked the session clean meanwhile, and that stays set.
             session = ReadJson<SessionRecord>(SessionPath) ?? session;
@@ -173,6 +172,32 @@ public sealed class MonitoringModeService
             WriteHeartbeat(session, null);
             return sample;
         }
+    }
+
+    // Samples are appended; once the buffer holds a tenth more than MaxSamples it is rewritten with the newest MaxSamples,
+    // so the file stays bounded without being rewritten on every sample.
+    private static void AppendToRingBuffer(string line)
+    {
+        var path = GetRingBufferPath();
+        var lines = ReadLines(path);
+        if (lines.Count >= MaxSamples + MaxSamples / 10)
+        {
+            lines.Add(line);
+            WriteAllText(path, string.Join(Environment.NewLine, lines.TakeLast(MaxSamples)) + Environment.NewLine);
+            return;
+        }
+
+        using var stream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete);
+        var lineStart = "";
+        if (stream.Length > 0)
+        {
+            // A last line cut off by an abrupt end gets its line break, so the new sample stays a line of its own.
+            stream.Seek(-1, SeekOrigin.End);
+            if (stream.ReadByte() != '\n') lineStart = Environment.NewLine;
+        }
+
+        stream.Seek(0, SeekOrigin.End);
+        stream.Write(Encoding.UTF8.GetBytes(lineStart + line + Environment.NewLine));
     }
 
     public IReadOnlyList<MonitoringTelemetrySnapshot> ReadRecentSamples(int max = 60)
