@@ -200,9 +200,10 @@ public sealed class MonitoringModeService
         stream.Write(Encoding.UTF8.GetBytes(lineStart + line + Environment.NewLine));
     }
 
-    public IReadOnlyList<MonitoringTelemetrySnapshot> ReadRecentSamples(int max = 60)
+    public IReadOnlyList<MonitoringTelemetrySnapshot> ReadRecentSamples(int max = 60) => ReadSamples(ReadLastSessionRecord().Session?.SessionId, max);
+
+    private static List<MonitoringTelemetrySnapshot> ReadSamples(string? sessionId, int max)
     {
-        var sessionId = ReadLastSessionRecord().Session?.SessionId;
         return ReadLines(GetRingBufferPath())
             .Select(line => { try { return JsonSerializer.Deserialize<MonitoringTelemetrySnapshot>(line); } catch (JsonException) { return null; } })
             .OfType<MonitoringTelemetrySnapshot>()
@@ -221,7 +222,7 @@ public sealed class MonitoringModeService
     public MonitoringSnapshot ReadLastSession()
     {
         var (session, superseded) = ReadLastSessionRecord();
-        var last = ReadRecentSamples(1).LastOrDefault();
+        var last = ReadSamples(session?.SessionId, 1).LastOrDefault();
         var notes = new List<string>();
         var lastSignal = new[] { session?.LastSuccessfulSample, ReadJson<MonitoringHeartbeatSnapshot>(HeartbeatPath) is { } beat && beat.SessionId == session?.SessionId ? beat.Timestamp : null, session?.StartedAt }.Max();
         var abrupt = session is { EndedCleanly: false } && (superseded || DateTime.Now - lastSignal > HeartbeatStaleAfter);
