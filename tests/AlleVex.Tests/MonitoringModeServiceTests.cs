@@ -50,6 +50,18 @@ public class MonitoringModeServiceTests
     }
 
     [Fact]
+    public void A_sample_taken_before_any_session_leaves_no_session_behind()
+    {
+        var service = new MonitoringModeService();
+        service.ClearHistory();
+
+        var sample = service.CaptureSingleSample("PipelineTest");
+
+        Assert.Contains(service.ReadRecentSamples(), s => s.Timestamp == sample.Timestamp && s.Source == "PipelineTest");
+        Assert.False(new MonitoringModeService().WasPreviousSessionAbrupt());
+    }
+
+    [Fact]
     public void The_ring_buffer_is_trimmed_to_the_newest_samples_once_it_is_full()
     {
         var service = new MonitoringModeService();

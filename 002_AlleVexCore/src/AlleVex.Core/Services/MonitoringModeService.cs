@@ -165,7 +165,9 @@ public sealed class MonitoringModeService
             AppendToRingBuffer(JsonSerializer.Serialize(sample));
 
             // Re-read the record: another process may have marked the session clean meanwhile, and that stays set.
-            session = ReadJson<SessionRecord>(SessionPath) ?? session;
+            // With no record (the app's pipeline test before the monitor's first start) the sample only goes into the ring buffer.
+            if (ReadJson<SessionRecord>(SessionPath) is not { } current) return sample;
+            session = current;
             session.SampleCount++;
             session.LastSuccessfulSample = now;
             WriteJson(SessionPath, session);
