@@ -198,7 +198,7 @@ public sealed class TelemetryCollector : IDisposable
                 var provider = record.ProviderName ?? "";
                 if (provider.Contains("WHEA", StringComparison.OrdinalIgnoreCase))
                 {
-                    if (record.Id is 19 or 47) counts.Corrected++;
+                    if (record.Level == 3) counts.Corrected++;
                     else if (record.Id == 18) counts.Fatal++;
                     else counts.Uncorrected++;
                 }
