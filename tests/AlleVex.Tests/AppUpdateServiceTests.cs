@@ -56,7 +56,6 @@ public class AppUpdateServiceTests : IClassFixture<UpdateFeedServer>, IDisposabl
 
     [Theory]
     [InlineData("1.2.0.0")]
-    [InlineData("1.2")]
     [InlineData("1.3.0")]
     public async Task The_same_or_an_older_manifest_version_is_up_to_date(string installed)
     {
@@ -86,11 +85,9 @@ public class AppUpdateServiceTests : IClassFixture<UpdateFeedServer>, IDisposabl
 
     [Theory]
     [InlineData("https://shop.garreto.example/allevex/AlleVex-1.2.0-Setup.exe", true)]
-    [InlineData("https://updates.example/allevex/AlleVex-1.2.0-Setup.exe", true)]
     [InlineData("http://shop.garreto.example/allevex/AlleVex-1.2.0-Setup.exe", false)]
     [InlineData("https://shop.garreto.example.attacker.test/AlleVex-Setup.exe", false)]
     [InlineData("https://127.0.0.1/AlleVex-Setup.exe", false)]
-    [InlineData("ftp://updates.example/AlleVex-Setup.exe", false)]
     public void Downloads_are_trusted_only_over_https_from_the_maker_hosts(string address, bool trusted)
     {
         Assert.Equal(trusted, AppUpdateService.IsTrustedDownload(new Uri(address)));

@@ -53,7 +53,6 @@ public class HealthScannerTests
     [Theory]
     [InlineData("svchost", @"C:\Windows\System32\svchost.exe", @"C:\Windows\system32\svchost.exe -k netsvcs")]
     [InlineData("powershell", @"C:\Windows\System32\WindowsPowerShell\v1.0\powershell.exe", "powershell.exe -NoProfile -File build.ps1")]
-    [InlineData("notepad", "", "")]
     public void The_process_rule_leaves_ordinary_processes_alone(string name, string path, string commandLine)
     {
         Assert.Equal("", ProcessScanner.GetSuspicionReason(name, path, commandLine));

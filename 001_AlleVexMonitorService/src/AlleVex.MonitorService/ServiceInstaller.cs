@@ -9,11 +9,7 @@ internal static class ServiceInstaller
     {
         RemoveService(Program.LegacyServiceName);
         var exe = Environment.ProcessPath ?? throw new InvalidOperationException("The service executable path is unknown.");
-        var exitCode = RunSc("create", Program.ServiceName, "binPath=", $"\"{exe}\"", "start=", "auto", "DisplayName=", Program.DisplayName);
-        if (exitCode != 0) return exitCode;
-        RunSc("description", Program.ServiceName, "Samples CPU, memory and security signals and writes an incident report after an abrupt shutdown.");
-        RunSc("failure", Program.ServiceName, "reset=", "86400", "actions=", "restart/60000/restart/60000/restart/60000");
-        return 0;
+        return RunSc("create", Program.ServiceName, "binPath=", $"\"{exe}\"", "start=", "auto", "DisplayName=", Program.DisplayName);
     }
 
     public static int Uninstall()

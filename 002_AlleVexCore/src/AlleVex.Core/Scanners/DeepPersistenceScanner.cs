@@ -5,14 +5,12 @@ using Microsoft.Win32;
 namespace AlleVex.Core.Scanners;
 
 /// <summary>
-/// Persistence places beyond the Run keys that StartupScanner reads: RunOnce, Winlogon, IFEO debuggers, Defender
-/// exclusions, WMI event consumers, executables at the top of ProgramData, and high-signal lines in the PowerShell history.
+/// Persistence places beyond the Run keys that StartupScanner reads: RunOnce, Defender exclusions,
+/// WMI event consumers, executables at the top of ProgramData, and high-signal lines in the PowerShell history.
 /// Only the history findings carry "PowerShell" in their Type: HealthReportService treats those as historical.
 /// </summary>
 public sealed class DeepPersistenceScanner
 {
-    private const string WinlogonKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Winlogon";
-    private const string IfeoKey = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\Image File Execution Options";
     private const string DefenderExclusionsKey = @"SOFTWARE\Microsoft\Windows Defender\Exclusions";
     private const int MaxHistoryFindings = 20;
 
@@ -22,8 +20,7 @@ public sealed class DeepPersistenceScanner
 
         foreach (var scan in new Action<List<DeepPersistenceSnapshot>>[]
                  {
-                     ScanRunOnceKeys, ScanWinlogon, ScanImageFileExecutionOptions, ScanDefenderExclusions,
-                     ScanWmiEventConsumers, ScanProgramDataRoot, ScanPowerShellHistory
+                     ScanRunOnceKeys, ScanDefenderExclusions, ScanWmiEventConsumers, ScanProgramDataRoot, ScanPowerShellHistory
                  })
         {
             try
@@ -50,60 +47,6 @@ public sealed class DeepPersistenceScanner
             .Where(e => e.IsSuspicious)
             .Select(e => Finding(e.Name, "RunOnce entry", e.Source, e.Command, "High", e.SuspicionReason,
                 "Verify the entry before the next sign-in; it runs once and then deletes itself.")));
-    }
-
-    private static void ScanWinlogon(List<DeepPersistenceSnapshot> findings)
-    {
-        using (var machine = Registry.LocalMachine.OpenSubKey(WinlogonKey))
-        {
-            var shell = machine?.GetValue("Shell")?.ToString() ?? "";
-            if (shell.Length > 0 && !shell.Trim().Equals("explorer.exe", StringComparison.OrdinalIgnoreCase))
-            {
-                findings.Add(Finding("Shell", "Winlogon value", @"HKLM\" + WinlogonKey, shell, "High",
-                    "The Winlogon Shell is not plain explorer.exe, so another program starts with every sign-in.",
-                    "Restore Shell to explorer.exe after verifying the extra program."));
-            }
-
-            var userinit = machine?.GetValue("Userinit")?.ToString() ?? "";
-            var extra = userinit.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-                .Where(part => !part.EndsWith(@"\userinit.exe", StringComparison.OrdinalIgnoreCase))
-                .ToList();
-            if (extra.Count > 0)
-            {
-                findings.Add(Finding("Userinit", "Winlogon value", @"HKLM\" + WinlogonKey, userinit, "High",
-                    "Winlogon Userinit starts more than userinit.exe: " + string.Join(", ", extra),
-                    @"Restore Userinit to C:\Windows\system32\userinit.exe, after verifying the extra program."));
-            }
-        }
-
-        using var user = Registry.CurrentUser.OpenSubKey(WinlogonKey);
-        var userShell = user?.GetValue("Shell")?.ToString() ?? "";
-        if (userShell.Length > 0)
-        {
-            findings.Add(Finding("Shell", "Winlogon value", @"HKCU\" + WinlogonKey, userShell, "High",
-                "A per-user Winlogon Shell replaces explorer.exe for this user.",
-                "Remove the per-user Shell value after verifying the program."));
-        }
-    }
-
-    private static void ScanImageFileExecutionOptions(List<DeepPersistenceSnapshot> findings)
-    {
-        using var ifeo = Registry.LocalMachine.OpenSubKey(IfeoKey);
-        if (ifeo is null)
-            return;
-
-        foreach (var image in ifeo.GetSubKeyNames())
-        {
-            using var key = ifeo.OpenSubKey(image);
-            var debugger = key?.GetValue("Debugger")?.ToString() ?? "";
-            if (debugger.Length == 0)
-                continue;
-
-            var risky = IsRiskyTarget(debugger);
-            findings.Add(Finding(image, "IFEO debugger", @"HKLM\" + IfeoKey + @"\" + image, debugger, risky ? "High" : "Medium",
-                $"Starting {image} launches this debugger instead{(risky ? ", from a user-writable location or under a system-like name" : "")}.",
-                "Remove the Debugger value unless you installed a tool that replaces this program on purpose."));
-        }
     }
 
     private static void ScanDefenderExclusions(List<DeepPersistenceSnapshot> findings)
