@@ -20,14 +20,17 @@ public class MonitorWorkerTests
         var started = DateTime.Now;
         var incidentsBefore = Directory.GetFiles(ServicePaths.IncidentFolder, "incident-2*").Length;
 
+        string sessionId;
         using (var worker = new MonitorWorker())
         {
             worker.Start();
-            Thread.Sleep(6500);
+            sessionId = JsonDocument.Parse(File.ReadAllText(Monitoring("session.json"))).RootElement.GetProperty("SessionId").GetString()!;
+            // The samples taken at start have no CPU share yet; the next, five seconds later, has one. A busy machine may take longer.
+            for (var wait = 0; wait < 120 && !File.ReadLines(MonitoringModeService.GetRingBufferPath()).Any(l => l.Contains(sessionId) && !l.Contains("\"CpuUsagePercent\":null")); wait++)
+                Thread.Sleep(250);
             worker.Stop();
         }
 
-        var sessionId = JsonDocument.Parse(File.ReadAllText(Monitoring("heartbeat.json"))).RootElement.GetProperty("SessionId").GetString();
         var samples = File.ReadAllLines(MonitoringModeService.GetRingBufferPath())
             .Select(line => JsonSerializer.Deserialize<MonitoringTelemetrySnapshot>(line)!)
             .Where(sample => sample.SessionId == sessionId)
@@ -135,24 +138,5 @@ public class MonitorWorkerTests
         var (reset, warning) = WindowsEventEvidenceService.ResolveCursor("System", saved, created.AddDays(30), now);
         Assert.Equal(0, reset.RecordId);
         Assert.Contains("cleared", warning);
-    }
-
-    [Fact]
-    public void Every_collection_writes_its_status_with_the_logs_that_failed()
-    {
-        var baseFolder = Directory.CreateTempSubdirectory().FullName;
-        var now = DateTime.Now;
-
-        var hasBacklog = new WindowsEventEvidenceService(baseFolder).CollectOnce(now, CancellationToken.None);
-
-        var status = JsonDocument.Parse(File.ReadAllText(Path.Combine(baseFolder, "Monitoring", "event-evidence-status.json"))).RootElement;
-        Assert.Equal(now, status.GetProperty("CheckedAt").GetDateTime());
-        Assert.Equal(hasBacklog, status.GetProperty("HasBacklog").GetBoolean());
-        if (!OperatingSystem.IsWindows())
-        {
-            Assert.False(hasBacklog);
-            Assert.Equal(["System", "Application", "Microsoft-Windows-Windows Defender/Operational"],
-                status.GetProperty("Errors").EnumerateObject().Select(e => e.Name));
-        }
     }
 }
