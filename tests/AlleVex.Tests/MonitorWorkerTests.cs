@@ -26,7 +26,9 @@ public class MonitorWorkerTests
             worker.Start();
             sessionId = JsonDocument.Parse(File.ReadAllText(Monitoring("session.json"))).RootElement.GetProperty("SessionId").GetString()!;
             // The samples taken at start have no CPU share yet; the next, five seconds later, has one. A busy machine may take longer.
-            for (var wait = 0; wait < 120 && !File.ReadLines(MonitoringModeService.GetRingBufferPath()).Any(l => l.Contains(sessionId) && !l.Contains("\"CpuUsagePercent\":null")); wait++)
+            // The ring buffer may not exist until the first sample is written.
+            var ring = MonitoringModeService.GetRingBufferPath();
+            for (var wait = 0; wait < 120 && !(File.Exists(ring) && File.ReadLines(ring).Any(l => l.Contains(sessionId) && !l.Contains("\"CpuUsagePercent\":null"))); wait++)
                 Thread.Sleep(250);
             worker.Stop();
         }
