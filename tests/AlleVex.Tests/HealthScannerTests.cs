@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using AlleVex.Core.Models;
 using AlleVex.Core.Scanners;
 
 namespace AlleVex.Tests;
@@ -56,6 +57,39 @@ public class HealthScannerTests
     public void The_process_rule_leaves_ordinary_processes_alone(string name, string path, string commandLine)
     {
         Assert.Equal("", ProcessScanner.GetSuspicionReason(name, path, commandLine));
+    }
+
+    [Fact]
+    public async Task A_file_named_like_a_system_process_in_the_Startup_folder_is_suspicious()
+    {
+        var startup = FileThreatScanner.GetScanDirectories().First(d => d.EndsWith("Startup"));
+        Directory.CreateDirectory(startup);
+        var fake = Path.Combine(startup, "svchost.exe");
+        File.WriteAllBytes(fake, new byte[4096]);
+
+        try
+        {
+            var threats = await new FileThreatScanner().ScanAsync();
+
+            var flagged = Assert.Single(threats, t => t.FilePath == fake);
+            Assert.Contains("resembles a Windows/system/security component", flagged.Reason);
+        }
+        finally
+        {
+            File.Delete(fake);
+        }
+    }
+
+    [Fact]
+    public async Task Hardware_diagnostics_count_a_display_driver_reset_but_not_an_informational_display_event()
+    {
+        var scanner = new HardwareDiagnosticsScanner();
+
+        var informational = await scanner.ScanAsync(new SystemSnapshot(), [new EventLogSnapshot { ProviderName = "Microsoft-Windows-Display", EventId = 1, Level = "Information" }], [], [], []);
+        var reset = await scanner.ScanAsync(new SystemSnapshot(), [new EventLogSnapshot { ProviderName = "Display", EventId = 4101, Level = "Warning" }], [], [], []);
+
+        Assert.Equal(0, informational.GpuInstabilityConfidence);
+        Assert.Equal(30, reset.GpuInstabilityConfidence);
     }
 
     [Fact]

@@ -17,7 +17,7 @@ public sealed class BsodScanner
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static readonly Regex AnalyzeBugCheckRegex = new(
-        @"BUGCHECK_CODE:\s*\(([0-9a-fA-Fx]+)\)",
+        @"BUGCHECK_CODE:\s*\(?([0-9a-fA-Fx]+)\)?",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     private static readonly Regex BugCheckNameRegex = new(
@@ -149,10 +149,12 @@ public sealed class BsodScanner
             return snapshots.Select(s => WithDebuggerFailure(s, "Debugger tool not found. Install WinDbg Preview or Windows Debugging Tools for full dump analysis.")).ToList();
 
         var enriched = new List<BsodDumpSnapshot>();
+        // Newest first: a dump that later crashes overwrote (MEMORY.DMP) belongs to the newest event naming it.
+        var analyzedDumps = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var snapshot in snapshots)
         {
-            if (string.IsNullOrWhiteSpace(snapshot.DumpPath) || !File.Exists(snapshot.DumpPath))
+            if (string.IsNullOrWhiteSpace(snapshot.DumpPath) || !File.Exists(snapshot.DumpPath) || !analyzedDumps.Add(Path.GetFullPath(snapshot.DumpPath)))
             {
                 enriched.Add(snapshot);
                 continue;
@@ -266,6 +268,8 @@ public sealed class BsodScanner
         {
             var isCdb = Path.GetFileName(debuggerPath).Equals("cdb.exe", StringComparison.OrdinalIgnoreCase);
             var isKd = Path.GetFileName(debuggerPath).Equals("kd.exe", StringComparison.OrdinalIgnoreCase);
+            if (Path.GetFileName(debuggerPath).Equals("WinDbgX.exe", StringComparison.OrdinalIgnoreCase))
+                return new DebuggerResult(false, "", "WinDbg Preview is a windowed debugger and writes no console output; open the dump in it, or install Windows Debugging Tools (cdb.exe) for automatic analysis.");
 
             var args = Path.GetFileName(debuggerPath).Equals("dumpchk.exe", StringComparison.OrdinalIgnoreCase)
                 ? $"\"{dumpPath}\""
@@ -634,6 +638,16 @@ public sealed class BsodScanner
     private static DateTime? GetDateTime(JsonElement item, string name)
     {
         var text = GetString(item, name);
+        return ParsePowerShellDate(text);
+    }
+
+    // Windows PowerShell's ConvertTo-Json writes a DateTime as "/Date(<milliseconds since 1970, UTC>)/".
+    internal static DateTime? ParsePowerShellDate(string text)
+    {
+        var serialized = Regex.Match(text, @"^/Date\((-?\d+)");
+        if (serialized.Success)
+            return DateTimeOffset.FromUnixTimeMilliseconds(long.Parse(serialized.Groups[1].Value)).LocalDateTime;
+
         return DateTime.TryParse(text, out var result) ? result : null;
     }
 

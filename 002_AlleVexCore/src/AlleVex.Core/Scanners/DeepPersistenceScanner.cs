@@ -73,7 +73,9 @@ public sealed class DeepPersistenceScanner
     {
         using (var searcher = new ManagementObjectSearcher(@"root\subscription", "SELECT Name, CommandLineTemplate, ExecutablePath FROM CommandLineEventConsumer"))
         {
-            foreach (ManagementObject consumer in searcher.Get())
+            using var commandConsumers = searcher.Get();
+            foreach (ManagementObject consumer in commandConsumers)
+            using (consumer)
             {
                 var name = consumer["Name"]?.ToString() ?? "";
                 var command = consumer["CommandLineTemplate"]?.ToString() ?? consumer["ExecutablePath"]?.ToString() ?? "";
@@ -87,7 +89,9 @@ public sealed class DeepPersistenceScanner
         }
 
         using var scripts = new ManagementObjectSearcher(@"root\subscription", "SELECT Name, ScriptFileName, ScriptText FROM ActiveScriptEventConsumer");
-        foreach (ManagementObject consumer in scripts.Get())
+        using var scriptConsumers = scripts.Get();
+        foreach (ManagementObject consumer in scriptConsumers)
+        using (consumer)
         {
             var script = consumer["ScriptFileName"]?.ToString() ?? consumer["ScriptText"]?.ToString() ?? "";
             findings.Add(Finding(consumer["Name"]?.ToString() ?? "", "WMI event consumer", @"root\subscription ActiveScriptEventConsumer",

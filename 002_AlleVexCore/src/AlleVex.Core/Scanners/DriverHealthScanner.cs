@@ -13,7 +13,9 @@ public sealed class DriverHealthScanner
             using var searcher = new ManagementObjectSearcher(
                 "SELECT Name, DeviceID, Manufacturer, Status, ConfigManagerErrorCode FROM Win32_PnPEntity");
 
-            foreach (ManagementObject device in searcher.Get())
+            using var entities = searcher.Get();
+            foreach (ManagementObject device in entities)
+            using (device)
             {
                 var name = device["Name"]?.ToString()?.Trim() ?? "";
                 var deviceId = device["DeviceID"]?.ToString()?.Trim() ?? "";

@@ -487,10 +487,11 @@ public sealed class FileThreatScanner
         if (!fakeNames.Any(lowerName.Contains))
             return false;
 
-        // Genuine system binaries live under Windows / Program Files. Do not flag those.
-        return !lowerPath.Contains("\\windows\\") &&
-               !lowerPath.Contains("\\program files\\") &&
-               !lowerPath.Contains("\\program files (x86)\\");
+        // Genuine system binaries live under Windows / Program Files at a drive root (not a "Windows" folder elsewhere,
+        // such as ...\Microsoft\Windows\Start Menu). Do not flag those.
+        return !lowerPath.Contains(":\\windows\\") &&
+               !lowerPath.Contains(":\\program files\\") &&
+               !lowerPath.Contains(":\\program files (x86)\\");
     }
 
     internal static DateTime? SafeDate(DateTime value)
@@ -712,11 +713,15 @@ public sealed class FileThreatScanner
     internal static FileMetadata ReadFileMetadata(FileInfo info)
     {
         var publisher = "";
+        var chainTrusted = false;
 
         try
         {
             using var certificate = X509Certificate.CreateFromSignedFile(info.FullName);
             publisher = certificate.Subject;
+            using var signer = new X509Certificate2(certificate);
+            using var chain = new X509Chain();
+            chainTrusted = chain.Build(signer);
         }
         catch
         {
@@ -730,11 +735,11 @@ public sealed class FileThreatScanner
                 publisher,
                 versionInfo.CompanyName ?? "",
                 versionInfo.ProductName ?? "",
-                IsTrustedPublisher(publisher));
+                chainTrusted && IsTrustedPublisher(publisher));
         }
         catch
         {
-            return new FileMetadata(publisher, "", "", IsTrustedPublisher(publisher));
+            return new FileMetadata(publisher, "", "", chainTrusted && IsTrustedPublisher(publisher));
         }
     }
 
@@ -762,7 +767,7 @@ public sealed class FileThreatScanner
             "opera"
         };
 
-        return trusted.Any(value.Contains);
+        return trusted.Any(name => Regex.IsMatch(value, $@"\b{Regex.Escape(name)}\b"));
     }
 
     private static string ClassifyConfidence(int score)

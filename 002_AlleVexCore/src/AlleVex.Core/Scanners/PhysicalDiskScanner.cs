@@ -48,7 +48,9 @@ public sealed class PhysicalDiskScanner
                 @"root\Microsoft\Windows\Storage",
                 "SELECT FriendlyName, SerialNumber, MediaType, BusType, Size, HealthStatus, OperationalStatus FROM MSFT_PhysicalDisk");
 
-            foreach (ManagementObject item in searcher.Get())
+            using var disks = searcher.Get();
+            foreach (ManagementObject item in disks)
+            using (item)
             {
                 var health = Name(HealthNames, item["HealthStatus"]);
                 var operational = StorageValidationTest.FormatWmiValue(item["OperationalStatus"])

@@ -86,7 +86,7 @@ public sealed class WindowsUpdateScanner
         if (value.ValueKind != JsonValueKind.String) return null;
         var text = value.GetString();
         if (string.IsNullOrWhiteSpace(text)) return null;
-        return DateTime.TryParse(text, out var parsed) ? parsed : null;
+        return BsodScanner.ParsePowerShellDate(text);
     }
 
     /// <summary>Small typed result for the Windows Update service state query.</summary>

@@ -1131,13 +1131,13 @@ public sealed class HealthReportService
             (e.EventId == 6008 && e.ProviderName.Contains("EventLog", StringComparison.OrdinalIgnoreCase)));
 
         var wheaCount = stabilityEvents.Count(e => e.ProviderName.Contains("WHEA", StringComparison.OrdinalIgnoreCase));
-        var displayEventCount = stabilityEvents.Count(e =>
+        var displayEventCount = stabilityEvents.Count(e => !e.Level.Contains("Information", StringComparison.OrdinalIgnoreCase) && (
             e.ProviderName.Contains("Display", StringComparison.OrdinalIgnoreCase) ||
             e.Message.Contains("display driver", StringComparison.OrdinalIgnoreCase) ||
             (e.EventId == 4101 && e.ProviderName.Contains("Display", StringComparison.OrdinalIgnoreCase)) ||
             e.Message.Contains("ROOT\\DISPLAY", StringComparison.OrdinalIgnoreCase) ||
             e.Message.Contains("nvlddmkm", StringComparison.OrdinalIgnoreCase) ||
-            e.Message.Contains("amdwddmg", StringComparison.OrdinalIgnoreCase));
+            e.Message.Contains("amdwddmg", StringComparison.OrdinalIgnoreCase)));
 
         var criticalTemps = temperatures.Where(t => t.IsCritical).ToList();
         var warningTemps = temperatures.Where(t => t.IsWarning).ToList();
@@ -1253,7 +1253,7 @@ public sealed class HealthReportService
             });
         }
 
-        var concerningPersistence = concretePersistence + concreteMalwareArtifacts + suspiciousProcesses + concreteDeepPersistence + defenderThreatCount;
+        var concerningPersistence = concretePersistence + concreteMalwareArtifacts + suspiciousProcesses + persistenceFindings + defenderThreatCount;
         var detectedSelfTestItems = selfTestProcesses + persistentMalwareArtifacts;
         if (detectedSelfTestItems > 0 && concerningPersistence == 0)
         {

@@ -52,6 +52,7 @@ public sealed class StartupActionService
 
         try
         {
+            ReadStore(); // an unreadable history store fails here, before anything is disabled that it could not record
             var historyItem = await DisableCoreAsync(item);
             if (historyItem is null)
             {
@@ -309,8 +310,9 @@ public sealed class StartupActionService
 
             return JsonSerializer.Deserialize<List<DisabledStartupActionSnapshot>>(File.ReadAllText(StorePath)) ?? [];
         }
-        catch
+        catch (FileNotFoundException)
         {
+            // Only a missing store is empty; a corrupt or locked one throws, so it is not rewritten from [] and its records stay restorable.
             return [];
         }
     }

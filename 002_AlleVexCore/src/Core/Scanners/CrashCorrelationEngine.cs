@@ -479,10 +479,7 @@ public sealed class CrashCorrelationEngine
             return CrashIncidentType.SuddenPowerLoss;
 
         if (related.Any(IsRelevantStorageFailureEvent))
-        {
-            if (cluster.Anchors.Any(IsBugCheck1001))
-                return CrashIncidentType.StorageFailure;
-        }
+            return CrashIncidentType.StorageFailure;
 
         if (related.Any(IsApplicationCrashEvent))
             return CrashIncidentType.ApplicationCrash;
@@ -677,7 +674,7 @@ public sealed class CrashCorrelationEngine
         {
             try
             {
-                using var reader = new EventLogReader(new EventLogQuery(log, PathType.LogName, "*[System[TimeCreated[timediff(@SystemTime) <= 604800000]]]"));
+                using var reader = new EventLogReader(new EventLogQuery(log, PathType.LogName, "*[System[TimeCreated[timediff(@SystemTime) <= 604800000]]]") { ReverseDirection = true });
                 for (var i = 0; i < 250; i++)
                 {
                     using var record = reader.ReadEvent();
@@ -719,7 +716,9 @@ public sealed class CrashCorrelationEngine
         try
         {
             using var searcher = new ManagementObjectSearcher("SELECT * FROM Win32_ReliabilityRecords");
-            foreach (ManagementObject mo in searcher.Get())
+            using var records = searcher.Get();
+            foreach (ManagementObject mo in records)
+            using (mo)
             {
                 var message = mo["Message"]?.ToString() ?? "";
                 var product = mo["ProductName"]?.ToString() ?? "";
@@ -784,7 +783,7 @@ public sealed class CrashCorrelationEngine
                 var fi = new FileInfo(path);
 
                 var correlationStatus = "Historical dump metadata detected. It only affects the current incident when timestamp or WER/failure-bucket correlation matches.";
-                if (fi.Length >= 1024L * 1024L * 1024L)
+                if (fi.Exists && fi.Length >= 1024L * 1024L * 1024L)
                     correlationStatus = "Large dump detected. AlleVex reads metadata only; debugger analysis should be explicit and should not load the whole file into memory.";
 
                 if (path.Contains("WATCHDOG", StringComparison.OrdinalIgnoreCase))

@@ -91,7 +91,7 @@ public sealed class ServiceScanner
         var lowerStartMode = startMode.ToLowerInvariant();
         var lowerPath = filePath.ToLowerInvariant();
 
-        if (IsKnownLegitService(lowerName, lowerDisplayName, lowerPath))
+        if (!IsHighRiskLocation(lowerPath) && IsKnownLegitService(lowerName, lowerDisplayName, lowerPath))
         {
             return new SuspicionResult(false, "");
         }

@@ -26,12 +26,12 @@ public sealed class SystemInfoScanner
         var caption = GetFirstWmiValue("Win32_OperatingSystem", "Caption");
         var version = GetFirstWmiValue("Win32_OperatingSystem", "Version");
 
-        if (string.IsNullOrWhiteSpace(caption))
+        if (string.IsNullOrWhiteSpace(caption) || caption == "Unknown")
         {
             return Environment.OSVersion.ToString();
         }
 
-        return string.IsNullOrWhiteSpace(version)
+        return string.IsNullOrWhiteSpace(version) || version == "Unknown"
             ? caption
             : $"{caption} ({version})";
     }

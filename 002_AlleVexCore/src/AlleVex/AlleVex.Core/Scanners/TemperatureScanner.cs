@@ -120,8 +120,10 @@ public sealed class TemperatureScanner
                 "SELECT InstanceName, CurrentTemperature FROM MSAcpi_ThermalZoneTemperature";
 
             using var searcher = new ManagementObjectSearcher(@"root\WMI", query);
+            using var zones = searcher.Get();
 
-            foreach (ManagementObject item in searcher.Get())
+            foreach (ManagementObject item in zones)
+            using (item)
             {
                 var sensorName = item["InstanceName"]?.ToString() ?? "ACPI Thermal Zone";
                 var rawValue = item["CurrentTemperature"];

@@ -68,10 +68,10 @@ public sealed class HardwareDiagnosticsScanner
         }
 
         // Display/TDR/GPU task reset evidence. EventID 4101 is Display Driver TDR.
-        var displayEvents = events.Count(e =>
+        var displayEvents = events.Count(e => !e.Level.Contains("Information", StringComparison.OrdinalIgnoreCase) && (
             (e.EventId == 4101 && e.ProviderName.Contains("Display", StringComparison.OrdinalIgnoreCase)) ||
             e.ProviderName.Contains("Display", StringComparison.OrdinalIgnoreCase) ||
-            e.Message.Contains("ROOT\\DISPLAY", StringComparison.OrdinalIgnoreCase));
+            e.Message.Contains("ROOT\\DISPLAY", StringComparison.OrdinalIgnoreCase)));
 
         if (displayEvents > 0)
         {
@@ -149,7 +149,9 @@ public sealed class HardwareDiagnosticsScanner
             using var searcher = new ManagementObjectSearcher(
                 "SELECT BankLabel, Manufacturer, PartNumber, Capacity, Speed, ConfiguredClockSpeed FROM Win32_PhysicalMemory");
 
-            foreach (var obj in searcher.Get().Cast<ManagementObject>())
+            using var collection = searcher.Get();
+            foreach (var obj in collection.Cast<ManagementObject>())
+            using (obj)
             {
                 var capacityBytes = ToDouble(obj["Capacity"]);
 
@@ -179,7 +181,8 @@ public sealed class HardwareDiagnosticsScanner
             using var searcher = new ManagementObjectSearcher(
                 "SELECT SMBIOSBIOSVersion, ReleaseDate FROM Win32_BIOS");
 
-            var obj = searcher.Get().Cast<ManagementObject>().FirstOrDefault();
+            using var collection = searcher.Get();
+            using var obj = collection.Cast<ManagementObject>().FirstOrDefault();
 
             if (obj is null)
                 return ("Unable to verify", "Unable to verify");

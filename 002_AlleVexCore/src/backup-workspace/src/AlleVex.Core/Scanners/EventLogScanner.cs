@@ -124,8 +124,6 @@ public sealed class EventLogScanner
                 continue;
             }
 
-            count++;
-
             if (entry.TimeGenerated < cutoff)
             {
                 yield break;
@@ -140,6 +138,7 @@ public sealed class EventLogScanner
                 continue;
             }
 
+            count++;
             yield return new EventLogSnapshot
             {
                 TimeCreated = entry.TimeGenerated,
