@@ -106,6 +106,35 @@ public class HardwareValidationTests
     }
 
     [Fact]
+    public async Task Storage_write_test_that_cannot_create_its_folder_warns_instead_of_aborting()
+    {
+        var drive = DriveInfo.GetDrives().First(d => d.IsReady && d.DriveType == DriveType.Fixed);
+        var blocker = Path.Combine(drive.RootDirectory.FullName, "AlleVexStorageTest");
+        File.WriteAllText(blocker, "a file where the test folder goes");
+        try
+        {
+            var result = await new StorageValidationTest().ExecuteAsync(new HardwareTestContext { Options = new() { AllowStorageWriteTest = true } }, NoProgress, CancellationToken.None);
+
+            Assert.Contains(result.WarningsDetail, w => w.StartsWith($"Temporary write test on {drive.Name} failed"));
+        }
+        finally
+        {
+            File.Delete(blocker);
+        }
+    }
+
+    [Fact]
+    public void Report_recommends_next_steps_for_a_strong_cpu_cause()
+    {
+        var run = new HardwareValidationRun { CauseAssessments = { new HardwareCauseAssessment { Cause = HardwarePotentialCause.CpuCore, Confidence = 60 } } };
+
+        var report = new HardwareValidationReportBuilder().Build(run);
+
+        Assert.Contains("Remove CPU overclock/undervolt", report);
+        Assert.DoesNotContain("No strong hardware instability was detected", report);
+    }
+
+    [Fact]
     public void Safety_controller_acts_on_the_worst_trigger()
     {
         var controller = new SafetyController(HardwareSafetyConfiguration.CreateDefault());

@@ -13,15 +13,15 @@ internal sealed class OpenClGpuBackend : IDisposable
     [DllImport("OpenCL.dll")] private static extern IntPtr clCreateContext(IntPtr properties, uint count, IntPtr[] devices, IntPtr notify, IntPtr userData, out int error);
     [DllImport("OpenCL.dll")] private static extern IntPtr clCreateCommandQueue(IntPtr context, IntPtr device, ulong properties, out int error);
     [DllImport("OpenCL.dll")] private static extern IntPtr clCreateBuffer(IntPtr context, ulong flags, UIntPtr size, IntPtr host, out int error);
-    [DllImport("OpenCL.dll")] private static extern int clEnqueueWriteBuffer(IntPtr queue, IntPtr buffer, uint blocking, UIntPtr offset, UIntPtr size, IntPtr data, uint eventCount, IntPtr[]? waitList, out IntPtr resultEvent);
-    [DllImport("OpenCL.dll")] private static extern int clEnqueueReadBuffer(IntPtr queue, IntPtr buffer, uint blocking, UIntPtr offset, UIntPtr size, IntPtr data, uint eventCount, IntPtr[]? waitList, out IntPtr resultEvent);
+    [DllImport("OpenCL.dll")] private static extern int clEnqueueWriteBuffer(IntPtr queue, IntPtr buffer, uint blocking, UIntPtr offset, UIntPtr size, IntPtr data, uint eventCount, IntPtr[]? waitList, IntPtr resultEvent);
+    [DllImport("OpenCL.dll")] private static extern int clEnqueueReadBuffer(IntPtr queue, IntPtr buffer, uint blocking, UIntPtr offset, UIntPtr size, IntPtr data, uint eventCount, IntPtr[]? waitList, IntPtr resultEvent);
     [DllImport("OpenCL.dll", CharSet = CharSet.Ansi)] private static extern IntPtr clCreateProgramWithSource(IntPtr context, uint count, [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr)] string[] strings, UIntPtr[]? lengths, out int error);
     [DllImport("OpenCL.dll", CharSet = CharSet.Ansi)] private static extern int clBuildProgram(IntPtr program, uint count, IntPtr[] devices, string options, IntPtr notify, IntPtr userData);
     [DllImport("OpenCL.dll")] private static extern int clGetProgramBuildInfo(IntPtr program, IntPtr device, uint parameter, UIntPtr size, IntPtr value, out UIntPtr returned);
     [DllImport("OpenCL.dll", CharSet = CharSet.Ansi)] private static extern IntPtr clCreateKernel(IntPtr program, string name, out int error);
     [DllImport("OpenCL.dll")] private static extern int clSetKernelArg(IntPtr kernel, uint index, UIntPtr size, ref IntPtr value);
     [DllImport("OpenCL.dll")] private static extern int clSetKernelArg(IntPtr kernel, uint index, UIntPtr size, ref uint value);
-    [DllImport("OpenCL.dll")] private static extern int clEnqueueNDRangeKernel(IntPtr queue, IntPtr kernel, uint dimensions, UIntPtr[]? offset, UIntPtr[] global, UIntPtr[]? local, uint eventCount, IntPtr[]? waitList, out IntPtr resultEvent);
+    [DllImport("OpenCL.dll")] private static extern int clEnqueueNDRangeKernel(IntPtr queue, IntPtr kernel, uint dimensions, UIntPtr[]? offset, UIntPtr[] global, UIntPtr[]? local, uint eventCount, IntPtr[]? waitList, IntPtr resultEvent);
     [DllImport("OpenCL.dll")] private static extern int clFinish(IntPtr queue);
     [DllImport("OpenCL.dll")] private static extern int clReleaseMemObject(IntPtr value);
     [DllImport("OpenCL.dll")] private static extern int clReleaseKernel(IntPtr value);
@@ -36,7 +36,7 @@ internal sealed class OpenClGpuBackend : IDisposable
     public static bool TryCreate(out OpenClGpuBackend? backend, out string reason)
     {
         backend = null;
-        try { var created = new OpenClGpuBackend(); created.Initialize(); backend = created; reason = $"OpenCL GPU device ready: {created.DeviceName}"; return true; }
+        try { var created = new OpenClGpuBackend(); try { created.Initialize(); } catch { created.Dispose(); throw; } backend = created; reason = $"OpenCL GPU device ready: {created.DeviceName}"; return true; }
         catch (DllNotFoundException) { reason = "OpenCL.dll is not installed by the GPU driver."; return false; }
         catch (EntryPointNotFoundException ex) { reason = $"The installed OpenCL runtime is incomplete: {ex.Message}"; return false; }
         catch (Exception ex) { reason = $"OpenCL GPU initialization failed: {ex.Message}"; return false; }
@@ -48,10 +48,10 @@ internal sealed class OpenClGpuBackend : IDisposable
         var input = new uint[n]; var output = new uint[n];
         for (var i = 0; i < n; i++) input[i] = (uint)(i * 0x9E3779B9 ^ 0xA5A55A5A);
         ulong bytes = (ulong)n * sizeof(uint);
-        var inBuffer = CreateBuffer(bytes); var outBuffer = CreateBuffer(bytes);
-        IntPtr program = IntPtr.Zero, kernel = IntPtr.Zero;
+        IntPtr inBuffer = IntPtr.Zero, outBuffer = IntPtr.Zero, program = IntPtr.Zero, kernel = IntPtr.Zero;
         try
         {
+            inBuffer = CreateBuffer(bytes); outBuffer = CreateBuffer(bytes);
             Write(inBuffer, input, bytes);
             const string source = """
             __kernel void garreto_verify(__global const uint* input, __global uint* output, uint rounds) {
@@ -67,7 +67,7 @@ internal sealed class OpenClGpuBackend : IDisposable
             var rounds = (uint)Math.Clamp(iterations, 1, 5000);
             Check(clSetKernelArg(kernel, 2, (UIntPtr)sizeof(uint), ref rounds), "clSetKernelArg(rounds)");
             token.ThrowIfCancellationRequested();
-            Check(clEnqueueNDRangeKernel(_queue, kernel, 1, null, [(UIntPtr)n], null, 0, null, out _), "clEnqueueNDRangeKernel");
+            Check(clEnqueueNDRangeKernel(_queue, kernel, 1, null, [(UIntPtr)n], null, 0, null, IntPtr.Zero), "clEnqueueNDRangeKernel");
             Check(clFinish(_queue), "clFinish"); progress?.Report(70);
             Read(outBuffer, output, bytes);
             var mismatches = new List<VerificationMismatch>();
@@ -136,8 +136,8 @@ internal sealed class OpenClGpuBackend : IDisposable
         throw new InvalidOperationException("No GPU-class OpenCL device was found.");
     }
     private IntPtr CreateBuffer(ulong bytes) { var handle = clCreateBuffer(_context, MemReadWrite, (UIntPtr)bytes, IntPtr.Zero, out var error); return CheckHandle(handle, error, "clCreateBuffer"); }
-    private void Write(IntPtr buffer, Array data, ulong bytes) { var pin = GCHandle.Alloc(data, GCHandleType.Pinned); try { Check(clEnqueueWriteBuffer(_queue, buffer, 1, UIntPtr.Zero, (UIntPtr)bytes, pin.AddrOfPinnedObject(), 0, null, out _), "clEnqueueWriteBuffer"); } finally { pin.Free(); } }
-    private void Read(IntPtr buffer, Array data, ulong bytes) { var pin = GCHandle.Alloc(data, GCHandleType.Pinned); try { Check(clEnqueueReadBuffer(_queue, buffer, 1, UIntPtr.Zero, (UIntPtr)bytes, pin.AddrOfPinnedObject(), 0, null, out _), "clEnqueueReadBuffer"); } finally { pin.Free(); } }
+    private void Write(IntPtr buffer, Array data, ulong bytes) { var pin = GCHandle.Alloc(data, GCHandleType.Pinned); try { Check(clEnqueueWriteBuffer(_queue, buffer, 1, UIntPtr.Zero, (UIntPtr)bytes, pin.AddrOfPinnedObject(), 0, null, IntPtr.Zero), "clEnqueueWriteBuffer"); } finally { pin.Free(); } }
+    private void Read(IntPtr buffer, Array data, ulong bytes) { var pin = GCHandle.Alloc(data, GCHandleType.Pinned); try { Check(clEnqueueReadBuffer(_queue, buffer, 1, UIntPtr.Zero, (UIntPtr)bytes, pin.AddrOfPinnedObject(), 0, null, IntPtr.Zero), "clEnqueueReadBuffer"); } finally { pin.Free(); } }
     private IntPtr CreateProgram(string source) { var program = CheckHandle(clCreateProgramWithSource(_context, 1, [source], null, out var error), error, "clCreateProgramWithSource"); error = clBuildProgram(program, 1, [_device], "-cl-std=CL1.2", IntPtr.Zero, IntPtr.Zero); if (error != 0) { string log = GetProgramBuildLog(program, _device); clReleaseProgram(program); throw new InvalidOperationException($"OpenCL build failed ({error}): {log}"); } return program; }
     private static void FillDeterministic(byte[] data) { uint value = 0xC001_D00D; for (var i = 0; i < data.Length; i++) { value = value * 1664525 + 1013904223; data[i] = (byte)(value >> 24); } }
     private static string GetDeviceString(IntPtr device, uint parameter) { Check(clGetDeviceInfo(device, parameter, UIntPtr.Zero, IntPtr.Zero, out var size), "clGetDeviceInfo(size)"); var pointer = Marshal.AllocHGlobal(checked((int)size.ToUInt64())); try { Check(clGetDeviceInfo(device, parameter, size, pointer, out _), "clGetDeviceInfo"); return Marshal.PtrToStringAnsi(pointer)?.TrimEnd('\0') ?? "Unknown GPU"; } finally { Marshal.FreeHGlobal(pointer); } }

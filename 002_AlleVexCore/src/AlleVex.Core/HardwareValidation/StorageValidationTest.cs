@@ -87,6 +87,7 @@ public sealed class StorageValidationTest : IHardwareValidationTest
             if (!expected.Equals(actual, StringComparison.OrdinalIgnoreCase)) mismatches.Add(new VerificationMismatch { Phase = "Disk temporary file", Offset = 0, Expected = expected, Actual = actual });
             checks.Add($"{drive.Name}: temporary 32 MiB write flushed, read and checksum verified");
         }
+        catch (Exception ex) when (ex is not OperationCanceledException) { warnings.Add($"Temporary write test on {drive.Name} failed: {ex.Message}"); }
         finally
         {
             try { if (File.Exists(path)) File.Delete(path); if (Directory.Exists(directory) && !Directory.EnumerateFileSystemEntries(directory).Any()) Directory.Delete(directory); cleaned = !File.Exists(path); }

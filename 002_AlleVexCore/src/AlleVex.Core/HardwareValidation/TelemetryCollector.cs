@@ -46,7 +46,7 @@ public sealed class TelemetryCollector : IDisposable
         if (memory.CommitAvailableGb is null) { unavailable.Add("Commit reserve"); errors.Add($"Commit reserve: {memory.Error}"); }
         var power = Read("Battery", "GetSystemPowerStatus", () => GetSystemPowerStatus(out var status) ? status : (SystemPowerStatus?)null);
         var events = Read("Hardware events", "Windows Event Log", ReadEvents);
-        int? problemDevices = Read("PnP devices", "PnP inventory", CountProblemDevices);
+        int? problemDevices = Read("PnP devices", "PnP inventory", () => CountProblemDevices(errors));
         var diskFree = Read("Disk free", "DriveInfo", () => (double?)Gb(new DriveInfo(Path.GetPathRoot(HardwareValidationStorageService.Root)!).AvailableFreeSpace));
         var cpuUsage = Read("CPU usage", "Win32_PerfFormattedData_PerfOS_Processor", ReadCpuUsage);
         Dictionary<string, double>? sensors = null;
@@ -60,6 +60,7 @@ public sealed class TelemetryCollector : IDisposable
         // A sleeping thread's wake-up delay: how long the OS keeps a ready thread waiting (thread-pool queueing is not counted).
         var latency = Stopwatch.StartNew();
         Thread.Sleep(1);
+        latency.Stop();
         providers["System latency"] = "Stopwatch thread wake-up";
         unavailable.AddRange(["Throttling", "Performance drop", "Clock instability"]);
         var hasBattery = power is { } p && (p.BatteryFlag & 128) == 0 && p.BatteryFlag != 255;
@@ -131,7 +132,7 @@ public sealed class TelemetryCollector : IDisposable
         catch { return 0; }
     }
 
-    private static int? CountProblemDevices()
+    private static int? CountProblemDevices(List<string>? errors = null)
     {
         try
         {
@@ -139,7 +140,7 @@ public sealed class TelemetryCollector : IDisposable
             using var collection = searcher.Get();
             return collection.Count;
         }
-        catch { return null; }
+        catch (Exception ex) { errors?.Add($"PnP devices: {FirstLine(ex)}"); return null; }
     }
 
     private static double? ReadCpuUsage()
@@ -160,6 +161,7 @@ public sealed class TelemetryCollector : IDisposable
     // Keys are "<hardware>/<sensor>": the hottest temperature, the highest load or clock, the slowest spinning fan.
     private static Dictionary<string, double>? ReadSensors()
     {
+        ManagementException? failure = null;
         foreach (var scope in new[] { @"root\LibreHardwareMonitor", @"root\OpenHardwareMonitor" })
         {
             try
@@ -171,7 +173,8 @@ public sealed class TelemetryCollector : IDisposable
                 {
                     var id = sensor["Identifier"]?.ToString() ?? ""; var name = sensor["Name"]?.ToString() ?? ""; var type = sensor["SensorType"]?.ToString() ?? "";
                     var value = Convert.ToDouble(sensor["Value"] ?? 0d);
-                    var hardware = new[] { "gpu", "cpu", "nvme" }.FirstOrDefault(h => id.Contains("/" + h, StringComparison.OrdinalIgnoreCase)) ?? "";
+                    var device = id.Split('/', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? ""; // "/amdcpu/0/...", "/gpu-nvidia/0/...", "/nvme/0/..."
+                    var hardware = new[] { "gpu", "cpu", "nvme" }.FirstOrDefault(h => device.Contains(h, StringComparison.OrdinalIgnoreCase)) ?? "";
                     var key = type == "Fan" ? (value > 0 ? "fan/Fan" : "")
                         : hardware == "gpu" && name.Contains("Hot Spot", StringComparison.OrdinalIgnoreCase) ? "gpu/Hot Spot"
                         : hardware == "gpu" && name.Contains("Memory Junction", StringComparison.OrdinalIgnoreCase) ? "gpu/Memory Junction"
@@ -181,9 +184,9 @@ public sealed class TelemetryCollector : IDisposable
                 }
                 if (values.Count > 0) return values;
             }
-            catch (ManagementException) { }
+            catch (ManagementException ex) { failure = ex; }
         }
-        return null;
+        return failure is null ? null : throw failure;
     }
 
     private static EventCounts? ReadEvents()

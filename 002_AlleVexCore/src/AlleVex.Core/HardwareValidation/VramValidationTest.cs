@@ -16,6 +16,7 @@ public sealed class VramValidationTest : IHardwareValidationTest
         var started = DateTime.Now;
         if (!OpenClGpuBackend.TryCreate(out var backend, out var reason) || backend is null)
             return GpuCoreValidationTest.Unable(this, context, started, reason);
+        using var releaseOnExit = backend; // also when the first telemetry read is cancelled or throws; Dispose is idempotent
         using var collector = new TelemetryCollector();
         var safety = new SafetyController(context.Safety);
         var telemetry = new List<HardwareTelemetrySnapshot> { await collector.ReadAsync(token) };

@@ -24,7 +24,7 @@ public sealed class EventCorrelationEngine
                 if(mapped!=null) evidence.Add(mapped);
             }
         }
-        catch(Exception exception)
+        catch(Exception exception) when(exception is not OperationCanceledException)
         {
             evidence.Add(new HardwareEvidence
             {

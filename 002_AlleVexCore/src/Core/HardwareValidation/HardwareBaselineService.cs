@@ -13,8 +13,8 @@ public sealed class HardwareBaselineService
         result.System["ProcessorCount"]=Environment.ProcessorCount.ToString();
         result.System["Is64BitOperatingSystem"]=Environment.Is64BitOperatingSystem.ToString();
         result.System["Uptime"]=TimeSpan.FromMilliseconds(Environment.TickCount64).ToString();
-        TryAddWmiObject("Win32_BIOS",result.System,["Manufacturer","SMBIOSBIOSVersion","ReleaseDate"]);
-        TryAddWmiObject("Win32_BaseBoard",result.System,["Manufacturer","Product","Version"]);
+        TryAddWmiObject("Win32_BIOS",result.System,["Manufacturer","SMBIOSBIOSVersion","ReleaseDate"],"BIOS.");
+        TryAddWmiObject("Win32_BaseBoard",result.System,["Manufacturer","Product","Version"],"BaseBoard.");
         TryAddWmiObject("Win32_ComputerSystem",result.System,["Model","Manufacturer","SystemType","HypervisorPresent"]);
         TryAddWmiObject("Win32_Processor",result.Cpu,["Name","NumberOfCores","NumberOfLogicalProcessors","MaxClockSpeed","CurrentClockSpeed","ProcessorId"]);
         TryAddWmiObject("Win32_VideoController",result.Gpu,["Name","AdapterCompatibility","PNPDeviceID","DriverVersion","DriverDate","AdapterRAM","CurrentHorizontalResolution","CurrentVerticalResolution"]);
@@ -28,7 +28,7 @@ public sealed class HardwareBaselineService
         return Task.FromResult(result);
     }
 
-    private static void TryAddWmiObject(string className,Dictionary<string,string> target,string[] properties)
+    private static void TryAddWmiObject(string className,Dictionary<string,string> target,string[] properties,string keyPrefix="")
     {
         try
         {
@@ -41,9 +41,9 @@ public sealed class HardwareBaselineService
                 try
                 {
                     var value=first[property]?.ToString()?.Trim();
-                    if(!string.IsNullOrWhiteSpace(value)) target[property]=value;
+                    if(!string.IsNullOrWhiteSpace(value)) target[keyPrefix+property]=value;
                 }
-                catch { target[property]="Unable to verify"; }
+                catch { target[keyPrefix+property]="Unable to verify"; }
             }
         }
         catch { target[className]="Unable to verify"; }

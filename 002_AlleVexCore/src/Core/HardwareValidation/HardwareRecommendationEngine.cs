@@ -21,6 +21,12 @@ public sealed class HardwareRecommendationEngine
             recommendations.Add("Do not replace the PSU solely from software evidence. Confirm with a known-good PSU, cable reseat, or measuring equipment.");
         if(run.CauseAssessments.Any(a=>a.Cause==HardwarePotentialCause.StorageController && a.Confidence>=35))
             recommendations.Add("Back up important data, check SMART/NVMe health, update storage controller/chipset drivers, and repeat a non-destructive read verification.");
+        if(run.CauseAssessments.Any(a=>a.Cause==HardwarePotentialCause.CpuCore && a.Confidence>=35))
+            recommendations.Add("Remove CPU overclock/undervolt, update BIOS/chipset, then repeat the CPU validation with the same settings to confirm reproducibility.");
+        if(run.CauseAssessments.Any(a=>a.Cause==HardwarePotentialCause.GpuCoreHardware && a.Confidence>=35))
+            recommendations.Add("Clean install the GPU driver, remove GPU overclock/undervolt, then repeat GPU core validation before replacing hardware.");
+        if(run.CauseAssessments.Any(a=>a.Cause==HardwarePotentialCause.CoolingSystem && a.Confidence>=35))
+            recommendations.Add("Clean dust, verify all fans, cooler mounting and thermal paste, then repeat the test while watching temperatures.");
         if(recommendations.Count==0)
         {
             recommendations.Add("No strong hardware instability was detected. Keep Monitoring Mode enabled if the problem is intermittent.");

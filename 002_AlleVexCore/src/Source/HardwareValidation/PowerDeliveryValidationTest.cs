@@ -86,7 +86,14 @@ public sealed class PowerDeliveryValidationTest : IHardwareValidationTest
             try { await Task.WhenAll(running); }
             catch (OperationCanceledException) when (decision.ShouldStop) { }
         }
-        finally { backend?.Dispose(); }
+        finally
+        {
+            // Leaving early (cancellation, a failed telemetry read) stops the load and waits for it first, so the backend and gate are not disposed under it.
+            linked.Cancel();
+            throttleGate.Set();
+            try { await Task.WhenAll(running); } catch { }
+            backend?.Dispose();
+        }
         var events = await new EventCorrelationEngine().CollectHardwareEventsAsync(started, DateTime.Now, TestId, context.SessionId, context.Options.ConfigurationId, token);
         var mismatchCount = cpuErrors.Count + (gpuResult?.Mismatches.Count ?? 0);
         bool finding = mismatchCount > 0 || decision.ShouldStop || events.Any(e => e.Severity >= HardwareEvidenceSeverity.Medium);

@@ -47,6 +47,7 @@ public sealed class HardwareValidationCoordinator
         for (var testIndex = 0; testIndex < tests.Count; testIndex++)
         {
             var test = tests[testIndex];
+            var index = testIndex;
             if (cancellationToken.IsCancellationRequested)
             {
                 run.WasInterrupted = true;
@@ -69,15 +70,17 @@ public sealed class HardwareValidationCoordinator
 
             var forwardedProgress = new Progress<HardwareTestProgress>(p =>
             {
-                activeState.Phase = p.Phase;
-                activeState.LastCompletedIteration = p.CompletedChecks;
-                _storage.WriteActiveState(activeState);
+                // Progress is posted, so a report may arrive after the test was marked clean; it must not undo that mark.
+                lock (activeState)
+                {
+                    if (!activeState.CleanCompletion) { activeState.Phase = p.Phase; activeState.LastCompletedIteration = p.CompletedChecks; _storage.WriteActiveState(activeState); }
+                }
                 progress.Report(new HardwareTestProgress
                 {
                     TestId = p.TestId,
                     DisplayName = p.DisplayName,
-                    Phase = $"Test {testIndex + 1}/{tests.Count}: {p.Phase}",
-                    Percent = tests.Count == 0 ? 0 : ((testIndex + Math.Clamp(p.Percent, 0, 100) / 100d) / tests.Count) * 100d,
+                    Phase = $"Test {index + 1}/{tests.Count}: {p.Phase}",
+                    Percent = tests.Count == 0 ? 0 : ((index + Math.Clamp(p.Percent, 0, 100) / 100d) / tests.Count) * 100d,
                     Message = p.Message,
                     Telemetry = p.Telemetry,
                     VerifiedErrors = p.VerifiedErrors,
@@ -88,7 +91,7 @@ public sealed class HardwareValidationCoordinator
             });
             var result = await _executionEngine.ExecuteTestAsync(test, context, forwardedProgress, cancellationToken);
             run.Results.Add(result);
-            _storage.MarkActiveStateClean(sessionId, test.TestId);
+            lock (activeState) { activeState.CleanCompletion = true; _storage.MarkActiveStateClean(sessionId, test.TestId); }
 
             if (result.Status is HardwareTestStatus.Cancelled or HardwareTestStatus.SafetyStopped or HardwareTestStatus.InternalToolFailure)
             {
