@@ -23,7 +23,7 @@ internal class Program
                 {
                     try
                     {
-                        string temp = statePath + ".tmp";
+                        string temp = $"{statePath}.{Guid.NewGuid():N}.tmp";
                         await File.WriteAllTextAsync(temp, JsonSerializer.Serialize(new ValidationWorkerState { HeartbeatUtc = DateTime.UtcNow, Progress = latest }, jsonOptions));
                         File.Move(temp, statePath, true);
                     }
@@ -35,7 +35,7 @@ internal class Program
                 latest = p;
                 try
                 {
-                    string temp = statePath + ".tmp";
+                    string temp = $"{statePath}.{Guid.NewGuid():N}.tmp"; // its own file: the heartbeat writes the state too
                     File.WriteAllText(temp, JsonSerializer.Serialize(new ValidationWorkerState { HeartbeatUtc = DateTime.UtcNow, Progress = p }, jsonOptions));
                     File.Move(temp, statePath, true);
                 }
