@@ -203,6 +203,9 @@ public sealed class MonitorWorker : IDisposable
 
     private void TryMaintainSessionAgent()
     {
+        // Start's own capture and the worker loop's first one can run at once; one of them maintains the agent at a time.
+        lock (_sessionAgentRestartAttempts)
+        {
         try
         {
             var agentHeartbeat = MonitoringModeService.GetSessionAgentHeartbeatPath();
@@ -245,6 +248,7 @@ public sealed class MonitorWorker : IDisposable
         catch (Exception ex)
         {
             TryWriteServiceError("SessionAgent maintenance failed: " + ex);
+        }
         }
     }
 
@@ -403,8 +407,9 @@ public sealed class MonitorWorker : IDisposable
                 WriteIndented = true
             }));
         }
-        catch
+        catch (Exception ex)
         {
+            TryWriteServiceError("Finding state update failed: " + ex);
         }
     }
 
