@@ -163,13 +163,12 @@ public partial class MainWindow : Window
     {
         var historicalCommands = report.DeepPersistenceFindings
             .Where(f => f.IsSuspicious && (f.Type.Contains("PowerShell", StringComparison.OrdinalIgnoreCase) || f.Type.Contains("Command", StringComparison.OrdinalIgnoreCase) || f.Reason.Contains("history", StringComparison.OrdinalIgnoreCase)))
-            .Take(40)
             .ToList();
         var active = report.DeepPersistenceFindings.Where(f => f.IsSuspicious && !historicalCommands.Contains(f)).Take(40).ToList();
         builder.AppendLine("Historical command risk:");
         if (historicalCommands.Count == 0)
             builder.AppendLine("None detected.");
-        foreach (var item in historicalCommands)
+        foreach (var item in historicalCommands.Take(40))
         {
             builder.AppendLine($"- [Historical] {item.Name}");
             builder.AppendLine($"  Command: {item.Command}");

@@ -228,7 +228,7 @@ namespace AlleVex.App
                     $"crash_{DateTime.Now:yyyyMMdd_HHmmss}.txt"
                 );
 
-                File.WriteAllText(file, exception.ToString());
+                File.AppendAllText(file, exception + Environment.NewLine); // a second error in the same second is kept too
             }
             catch
             {

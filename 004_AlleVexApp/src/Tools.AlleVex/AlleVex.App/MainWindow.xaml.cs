@@ -153,7 +153,8 @@ public partial class MainWindow : Window
         }
 
         _hardwareValidationCts?.Cancel();
-        _hardwareValidationCts = new System.Threading.CancellationTokenSource();
+        var cancellation = new System.Threading.CancellationTokenSource();
+        _hardwareValidationCts = cancellation;
 
         HardwareStopButton.IsEnabled = true;
         HardwareLabProgressBar.Value = 0;
@@ -200,7 +201,7 @@ public partial class MainWindow : Window
 
         try
         {
-            var run = await _hardwareValidationCoordinator.RunAsync(options, progress, _hardwareValidationCts.Token);
+            var run = await _hardwareValidationCoordinator.RunAsync(options, progress, cancellation.Token);
 
             HardwareLabProgressBar.Value = 100;
             HardwareLabStatusText.Text = "Hardware validation complete.";
@@ -230,9 +231,13 @@ public partial class MainWindow : Window
         }
         finally
         {
-            HardwareStopButton.IsEnabled = false;
-            _hardwareValidationCts?.Dispose();
-            _hardwareValidationCts = null;
+            cancellation.Dispose();
+            // A validation started meanwhile owns the Stop button and _hardwareValidationCts now.
+            if (_hardwareValidationCts == cancellation)
+            {
+                HardwareStopButton.IsEnabled = false;
+                _hardwareValidationCts = null;
+            }
             UpdateHardwareSelectionSummary();
         }
     }
