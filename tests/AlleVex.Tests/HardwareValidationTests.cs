@@ -116,6 +116,8 @@ public class HardwareValidationTests
             var result = await new StorageValidationTest().ExecuteAsync(new HardwareTestContext { Options = new() { AllowStorageWriteTest = true } }, NoProgress, CancellationToken.None);
 
             Assert.Contains(result.WarningsDetail, w => w.StartsWith($"Temporary write test on {drive.Name} failed"));
+            // Off Windows there is no storage WMI and the drive root holds no file to read, so nothing was verified.
+            Assert.Equal((HardwareTestStatus.UnableToVerify, 0), (result.Status, result.CompletedChecks.Count));
         }
         finally
         {
