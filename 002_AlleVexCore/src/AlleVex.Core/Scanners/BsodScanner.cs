@@ -149,7 +149,7 @@ public sealed class BsodScanner
             return snapshots.Select(s => WithDebuggerFailure(s, "Debugger tool not found. Install WinDbg Preview or Windows Debugging Tools for full dump analysis.")).ToList();
 
         var enriched = new List<BsodDumpSnapshot>();
-        // Newest first: a dump that later crashes overwrote (MEMORY.DMP) belongs to the newest event naming it.
+        // Newest first: each crash overwrites MEMORY.DMP, so a dump belongs to the newest event that names it.
         var analyzedDumps = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var snapshot in snapshots)
