@@ -16,14 +16,13 @@ public sealed class VramValidationTest : IHardwareValidationTest
         var started = DateTime.Now;
         if (!OpenClGpuBackend.TryCreate(out var backend, out var reason) || backend is null)
             return GpuCoreValidationTest.Unable(this, context, started, reason);
-        using var releaseOnExit = backend; // also when the first telemetry read is cancelled or throws; Dispose is idempotent
+        using var releaseOnExit = backend; // on every way out, also a cancelled or failed first telemetry read; the finally below releases it early, and Dispose is idempotent
         using var collector = new TelemetryCollector();
         var safety = new SafetyController(context.Safety);
         var telemetry = new List<HardwareTelemetrySnapshot> { await collector.ReadAsync(token) };
         var decision = safety.Evaluate(telemetry[0], 0, token.IsCancellationRequested, "VRAM before allocation");
         if (decision.ShouldStop)
         {
-            backend.Dispose();
             return GpuCoreValidationTest.Build(this, context, started, HardwareTestStatus.SafetyStopped, [], [], [], telemetry, decision, 0, "VRAM pattern readback not started", "None", decision.Reason, "");
         }
         GpuBackendResult result;
