@@ -124,7 +124,7 @@ public sealed class HostsFileScanner
             "avg",
             "sophos",
             "crowdstrike"
-        }.Any(host.Contains);
+        }.Any(token => StartsWordIn(host, token));
 
     private static bool IsAdBlockOrTelemetryHost(string host)
         => new[]
@@ -137,7 +137,13 @@ public sealed class HostsFileScanner
             "tracking",
             "telemetry",
             "metrics"
-        }.Any(host.Contains);
+        }.Any(token => StartsWordIn(host, token));
+
+    // A token counts where it begins the host name or a part after '.' or '-', not inside another word ("preset", "downloads").
+    private static bool StartsWordIn(string host, string token)
+        => host.StartsWith(token, StringComparison.Ordinal)
+           || host.Contains("." + token, StringComparison.Ordinal)
+           || host.Contains("-" + token, StringComparison.Ordinal);
 
     private sealed record SuspicionResult(bool IsSuspicious, string Reason);
 }
