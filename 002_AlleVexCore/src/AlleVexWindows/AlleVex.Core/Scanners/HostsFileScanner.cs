@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using AlleVex.Core.Models;
 
@@ -103,6 +104,8 @@ public sealed class HostsFileScanner
             "gateway.docker.internal"
         }.Any(k => host.Equals(k, StringComparison.OrdinalIgnoreCase));
 
+    // Here and in IsAdBlockOrTelemetryHost, a token counts only where it begins the host name or one of its parts,
+    // not inside another word ("preset", "downloads").
     private static bool IsSecurityOrUpdateDomain(string host)
         => new[]
         {
@@ -124,7 +127,7 @@ public sealed class HostsFileScanner
             "avg",
             "sophos",
             "crowdstrike"
-        }.Any(token => StartsWordIn(host, token));
+        }.Any(token => Regex.IsMatch(host, $@"\b{Regex.Escape(token)}"));
 
     private static bool IsAdBlockOrTelemetryHost(string host)
         => new[]
@@ -137,13 +140,7 @@ public sealed class HostsFileScanner
             "tracking",
             "telemetry",
             "metrics"
-        }.Any(token => StartsWordIn(host, token));
-
-    // A token counts where it begins the host name or a part after '.' or '-', not inside another word ("preset", "downloads").
-    private static bool StartsWordIn(string host, string token)
-        => host.StartsWith(token, StringComparison.Ordinal)
-           || host.Contains("." + token, StringComparison.Ordinal)
-           || host.Contains("-" + token, StringComparison.Ordinal);
+        }.Any(token => Regex.IsMatch(host, $@"\b{Regex.Escape(token)}"));
 
     private sealed record SuspicionResult(bool IsSuspicious, string Reason);
 }
