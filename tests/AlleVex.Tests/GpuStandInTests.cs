@@ -6,6 +6,7 @@ using AlleVex.Core.HardwareValidation;
 namespace AlleVex.Tests;
 
 // Runs one GPU test in the ValidationWorker through the OpenCL GPU stand-in (stubs/opencl over PoCL), built by .ci/run.
+[Collection("Worker processes")]
 public class GpuStandInTests
 {
     [Fact]

@@ -4,6 +4,8 @@ using AlleVex.Core.HardwareValidation;
 
 namespace AlleVex.Tests;
 
+// Tests that start ValidationWorker processes run one class at a time: the cancel test counts the workers started since it began.
+[Collection("Worker processes")]
 public class HardwareValidationTests
 {
     private static readonly IProgress<HardwareTestProgress> NoProgress = new Progress<HardwareTestProgress>();
