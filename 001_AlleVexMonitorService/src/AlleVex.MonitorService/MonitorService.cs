@@ -12,7 +12,7 @@ public sealed class MonitorWindowsService : ServiceBase
     public MonitorWindowsService()
     {
         ServiceName =
-            "AlleVex.MonitorService";
+            Program.ServiceName;
 
         CanStop = true;
         CanShutdown = true;
@@ -41,10 +41,10 @@ public sealed class MonitorWindowsService : ServiceBase
 
             try
             {
-                System.IO.Directory.CreateDirectory(
+                Directory.CreateDirectory(
                     ServicePaths.MonitoringFolder);
 
-                System.IO.File.WriteAllText(
+                File.WriteAllText(
                     Path.Combine(
                         ServicePaths.MonitoringFolder,
                         "last-error.txt"),
