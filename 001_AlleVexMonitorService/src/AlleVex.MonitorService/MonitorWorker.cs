@@ -242,7 +242,7 @@ public sealed class MonitorWorker : IDisposable
                 CreateNoWindow = true
             };
             psi.WorkingDirectory = Path.GetDirectoryName(agentExe) ?? AppContext.BaseDirectory;
-            using var proc = System.Diagnostics.Process.Start(psi);
+            using var proc = Process.Start(psi);
             Log("SessionAgent restart attempted. EXE=" + agentExe + ", PID=" + (proc?.Id.ToString() ?? "unknown"));
         }
         catch (Exception ex)
@@ -254,12 +254,12 @@ public sealed class MonitorWorker : IDisposable
 
     private static string FindSessionAgentExe()
     {
-        var apiBase = AppContext.BaseDirectory;
-        var parent = Directory.GetParent(apiBase.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))?.FullName;
+        var baseDirectory = AppContext.BaseDirectory;
+        var parent = Directory.GetParent(baseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar))?.FullName;
         return new[]
         {
-            Path.Combine(parent ?? apiBase, "SessionAgent", "AlleVex.SessionAgent.exe"),
-            Path.Combine(apiBase, "SessionAgent", "AlleVex.SessionAgent.exe"),
+            Path.Combine(parent ?? baseDirectory, "SessionAgent", "AlleVex.SessionAgent.exe"),
+            Path.Combine(baseDirectory, "SessionAgent", "AlleVex.SessionAgent.exe"),
             Path.Combine(AppContext.BaseDirectory, "AlleVex.SessionAgent.exe")
         }.FirstOrDefault(File.Exists) ?? "";
     }
