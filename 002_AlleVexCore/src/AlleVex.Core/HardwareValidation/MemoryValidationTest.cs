@@ -18,9 +18,9 @@ public sealed class MemoryValidationTest : IHardwareValidationTest
     public async Task<HardwareTestResult> ExecuteAsync(HardwareTestContext context, IProgress<HardwareTestProgress> progress, CancellationToken token)
     {
         var started = DateTime.Now;
-        using var telemetry = new TelemetryCollector();
+        using var collector = new TelemetryCollector();
         var safety = new SafetyController(context.Safety);
-        var sample = await telemetry.ReadAsync(token);
+        var sample = await collector.ReadAsync(token);
         if (sample.SystemRamAvailableGb is not double availableGb)
             return Unable(context, started, "Available RAM could not be measured; allocation was not guessed.");
 
@@ -88,7 +88,7 @@ public sealed class MemoryValidationTest : IHardwareValidationTest
                     offset += block.Length;
                 }
                 completed.Add($"{pattern.Name}: {offset + (mismatches.Count > 0 ? mismatches[^1].Offset - offset + 1 : 0):N0} bytes verified");
-                sample = await telemetry.ReadAsync(token);
+                sample = await collector.ReadAsync(token);
                 telemetryRecords.Add(sample);
                 var decision = safety.Evaluate(sample, mismatches.Count, token.IsCancellationRequested, "RAM " + pattern.Name);
                 if (decision.ShouldStop || mismatches.Count > 0)

@@ -45,8 +45,8 @@ public sealed class SafetyController
             triggers.Add(Trigger(SafetyLevel.Warning, "power-throttling", "Hardware reports power-limit throttling.", 1, 1, "state", Provider(telemetry, "Throttling"), testPhase));
         }
 
-        var hottest = new[] { telemetry.CpuTemperatureC, telemetry.GpuTemperatureC, telemetry.GpuHotspotC }.Any(v => v >= _configuration.HighTemperatureForFanCheckC);
-        if (telemetry.MinimumFanRpm is { } fan && fan < _configuration.MinimumFanRpmAtHighTemperature && hottest)
+        var anyHighTemperature = new[] { telemetry.CpuTemperatureC, telemetry.GpuTemperatureC, telemetry.GpuHotspotC }.Any(v => v >= _configuration.HighTemperatureForFanCheckC);
+        if (telemetry.MinimumFanRpm is { } fan && fan < _configuration.MinimumFanRpmAtHighTemperature && anyHighTemperature)
         {
             triggers.Add(Trigger(SafetyLevel.EmergencyStop, "low-fan-high-temperature", "Fan speed is abnormally low while temperature is high.", telemetry.MinimumFanRpm, _configuration.MinimumFanRpmAtHighTemperature, "RPM", Provider(telemetry, "Fan"), testPhase));
         }
