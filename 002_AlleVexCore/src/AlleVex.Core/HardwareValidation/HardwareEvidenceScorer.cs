@@ -67,8 +67,7 @@ public sealed class HardwareEvidenceScorer
         var reliability=Math.Clamp(evidence.Reliability,0.10,1); // Floor so no weak source is completely ignored.
         // Reproducibility 0 means single observation — always count at least 1.
         var repro=Math.Max(1,evidence.Reproducibility);
-        var added=weight*reliability*repro;
-        assessment.Confidence+=added;
+        assessment.Confidence+=weight*reliability*repro;
         assessment.Supporting.Add(evidence.Description.Length>0?evidence.Description:evidence.ObservedValue);
     }
 

@@ -51,18 +51,18 @@ public static class HardwareTestCatalog
             DisplayName = name,
             Description = description,
             EstimatedLoad = load,
-            EstimatedDuration = Parse(duration),
+            EstimatedDuration = ParseDuration(duration),
             RequiresExplicitConsent = consent
         };
 
-    private static TimeSpan Parse(string text)
+    private static TimeSpan ParseDuration(string text)
     {
         var numbers = Regex.Matches(text, @"\d+").Select(m => int.Parse(m.Value)).ToArray();
         if (text.Contains("min", StringComparison.OrdinalIgnoreCase))
         {
-            return TimeSpan.FromMinutes((long)numbers.LastOrDefault(1));
+            return TimeSpan.FromMinutes(numbers.LastOrDefault(1));
         }
 
-        return TimeSpan.FromSeconds((long)numbers.LastOrDefault(30));
+        return TimeSpan.FromSeconds(numbers.LastOrDefault(30));
     }
 }

@@ -1,6 +1,6 @@
 using System.Diagnostics;
 using System.Diagnostics.Eventing.Reader;
-using System.ServiceProcess;
+using System.Management;
 
 namespace AlleVex.Core.HardwareValidation;
 
@@ -31,7 +31,7 @@ public sealed class WindowsReadOnlyDiagnosticsCollector
 
     private static void QueryCount(Dictionary<string, string> result, List<string> notes, string key, string scope, string query)
     {
-        try { using var searcher = new System.Management.ManagementObjectSearcher(scope, query); result[key] = searcher.Get().Count.ToString(); }
+        try { using var searcher = new ManagementObjectSearcher(scope, query); result[key] = searcher.Get().Count.ToString(); }
         catch (Exception ex) { result[key] = "Unavailable"; notes.Add(key + " unavailable: " + ex.Message); }
     }
 
@@ -72,7 +72,7 @@ public sealed class WindowsReadOnlyDiagnosticsCollector
 
     private static string ProbePerformanceCounterWmi(List<string> notes)
     {
-        try { using var searcher = new System.Management.ManagementObjectSearcher("SELECT Name FROM Win32_PerfFormattedData_PerfOS_Processor WHERE Name='_Total'"); return searcher.Get().Count > 0 ? "Available" : "Unavailable"; }
+        try { using var searcher = new ManagementObjectSearcher("SELECT Name FROM Win32_PerfFormattedData_PerfOS_Processor WHERE Name='_Total'"); return searcher.Get().Count > 0 ? "Available" : "Unavailable"; }
         catch (Exception ex) { notes.Add("Performance counters unavailable: " + ex.Message); return "Unavailable"; }
     }
 }
