@@ -8,7 +8,7 @@ namespace AlleVex.Core.HardwareValidation;
 public sealed class CpuValidationTest : IHardwareValidationTest
 {
     private sealed record Phase(string Name, string Description, Func<List<VerificationMismatch>, List<string>, List<string>, CancellationToken, Task> Run);
-    private const long ExpectedPrimeChecksum = -7335071233494250356L;
+    internal const long ExpectedPrimeChecksum = -7335071233494250356L;
     private const string ExpectedCacheHash = "1522A3AB96C8E6F560E9BFE8646C5CBAB0F2E2766D86D9192AC5B42638C2AB0A";
     [DllImport("kernel32.dll")] private static extern int GetCurrentThreadId();
     private readonly CpuValidationMode _mode;
@@ -34,7 +34,7 @@ public sealed class CpuValidationTest : IHardwareValidationTest
         }
         var last = telemetry.LastOrDefault() ?? await collector.ReadAsync(token); var finalDecision = safety.Evaluate(last, mismatches.Count, token.IsCancellationRequested, "CPU complete");
         status = mismatches.Count == 0 ? HardwareTestStatus.Passed : HardwareTestStatus.Failed; var result = Build(context, started, status, mismatches, checks, warnings, telemetry, finalDecision);
-        var bounds = new EventCorrelationEngine(); result.Evidence.AddRange(await bounds.CollectHardwareEventsAsync(started, result.EndedAt, TestId, context.SessionId, context.Options.ConfigurationId, token));
+        result.Evidence.AddRange(await new EventCorrelationEngine().CollectHardwareEventsAsync(started, result.EndedAt, TestId, context.SessionId, context.Options.ConfigurationId, token));
         if (mismatches.Count > 0)
         {
             result.Evidence.Add(new() { EvidenceId = $"cpu-mismatch-{Guid.NewGuid():N}", Timestamp=result.EndedAt, Source=TestId, Component=Component, TestId=TestId, Kind=HardwareEvidenceKind.Observed, Severity=HardwareEvidenceSeverity.High, Reliability=0.98, Reproducibility=1, ObservedValue=mismatches.Count.ToString(), ExpectedValue="0", Unit="verified mismatch", SessionId=context.SessionId, ConfigurationId=context.Options.ConfigurationId, Description="A deterministic CPU result differed from its independent expected value." });
@@ -64,7 +64,7 @@ public sealed class CpuValidationTest : IHardwareValidationTest
     }
     private static Task RunSimdAsync(List<VerificationMismatch> errors, List<string> checks, List<string> warnings, CancellationToken token)
     {
-        const int count=1<<20; var input=new int[count]; var expected=new int[count]; var actual=new int[count]; for(var i=0;i<count;i++) input[i]=unchecked(i*397 ^ 0x5A5A5A5A); var lanes=Vector<int>.Count; var scale=new Vector<int>(31); var offset=new Vector<int>(17); var i2=0; for(;i2<=count-lanes;i2+=lanes){token.ThrowIfCancellationRequested();(new Vector<int>(input,i2)*scale+offset).CopyTo(actual,i2);} for(var i=i2;i<count;i++)actual[i]=unchecked(input[i]*31+17); for(var i=0;i<count;i++){expected[i]=unchecked(input[i]*31+17); if(actual[i]!=expected[i])errors.Add(new() { Phase="SIMD", Offset=i*4, Expected=$"0x{expected[i]:X8}", Actual=$"0x{actual[i]:X8}" });}
+        const int count=1<<20; var input=new int[count]; var expected=new int[count]; var actual=new int[count]; for(var i=0;i<count;i++) input[i]=unchecked(i*397 ^ 0x5A5A5A5A); var lanes=Vector<int>.Count; var scale=new Vector<int>(31); var offset=new Vector<int>(17); var vectorIndex=0; for(;vectorIndex<=count-lanes;vectorIndex+=lanes){token.ThrowIfCancellationRequested();(new Vector<int>(input,vectorIndex)*scale+offset).CopyTo(actual,vectorIndex);} for(var i=vectorIndex;i<count;i++)actual[i]=unchecked(input[i]*31+17); for(var i=0;i<count;i++){expected[i]=unchecked(input[i]*31+17); if(actual[i]!=expected[i])errors.Add(new() { Phase="SIMD", Offset=i*4, Expected=$"0x{expected[i]:X8}", Actual=$"0x{actual[i]:X8}" });}
         checks.Add($"SIMD output verified element-by-element (vector width {lanes}, accelerated {Vector.IsHardwareAccelerated})");return Task.CompletedTask;
     }
     private static Task RunCacheAsync(List<VerificationMismatch> errors, List<string> checks, List<string> warnings, CancellationToken token)

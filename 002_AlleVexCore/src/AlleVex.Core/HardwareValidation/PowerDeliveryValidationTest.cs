@@ -56,8 +56,8 @@ public sealed class PowerDeliveryValidationTest : IHardwareValidationTest
                 token.ThrowIfCancellationRequested();
                 var snapshot = await new TelemetryCollector().ReadAsync(token);
                 snapshots.Add(snapshot);
-                var errors = cpuErrors.Count + (gpuResult?.Mismatches.Count ?? 0);
-                decision = safety.Evaluate(snapshot, errors, token.IsCancellationRequested, $"{_mode} load");
+                var errorCount = cpuErrors.Count + (gpuResult?.Mismatches.Count ?? 0);
+                decision = safety.Evaluate(snapshot, errorCount, token.IsCancellationRequested, $"{_mode} load");
                 progress.Report(new HardwareTestProgress
                 {
                     TestId = TestId,
@@ -135,7 +135,7 @@ public sealed class PowerDeliveryValidationTest : IHardwareValidationTest
                 token.ThrowIfCancellationRequested();
                 gate.Wait(token);
                 var observed = ResultVerificationEngine.VerifiedPrimeChecksum(6_000);
-                const long expected = -7335071233494250356L;
+                const long expected = CpuValidationTest.ExpectedPrimeChecksum;
                 if (observed != expected)
                 {
                     lock (errors) errors.Add(new VerificationMismatch { Phase = "Power CPU load", Offset = worker, Expected = $"0x{expected:X16}", Actual = $"0x{observed:X16}" });
