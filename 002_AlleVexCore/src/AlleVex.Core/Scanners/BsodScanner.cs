@@ -190,7 +190,7 @@ public sealed class BsodScanner
         if (analyzeCodeMatch.Success)
             bugCheckCode = NormalizeBugCheckCode(analyzeCodeMatch.Groups[1].Value);
 
-        var probableBy = GetSingleLineMatch(output, ProbablyCausedByRegex);
+        var probablyCausedBy = GetSingleLineMatch(output, ProbablyCausedByRegex);
 
         string moduleName = "";
         string imageName = "";
@@ -226,15 +226,15 @@ public sealed class BsodScanner
 
         var finalCause = analysis.Cause;
 
-        if (!string.IsNullOrWhiteSpace(probableBy))
-            finalCause += $" Debugger probable module: {probableBy}.";
+        if (!string.IsNullOrWhiteSpace(probablyCausedBy))
+            finalCause += $" Debugger probable module: {probablyCausedBy}.";
         if (!string.IsNullOrWhiteSpace(imageName) && !finalCause.Contains(imageName, StringComparison.OrdinalIgnoreCase))
             finalCause += $" Image: {imageName}.";
 
         var finalAction = analysis.Action;
 
-        if (!string.IsNullOrWhiteSpace(probableBy))
-            finalAction += $" Also verify/update/remove the module reported by the debugger: {probableBy}.";
+        if (!string.IsNullOrWhiteSpace(probablyCausedBy))
+            finalAction += $" Also verify/update/remove the module reported by the debugger: {probablyCausedBy}.";
 
         return new BsodDumpSnapshot
         {
@@ -251,7 +251,7 @@ public sealed class BsodScanner
             WasAnalyzedWithDebugger = true,
             DebuggerToolPath = debuggerPath,
             DebuggerFailureReason = "",
-            ProbablyCausedBy = probableBy,
+            ProbablyCausedBy = probablyCausedBy,
             ModuleName = moduleName,
             ImageName = imageName,
             FailureBucketId = failureBucket,
@@ -637,8 +637,7 @@ public sealed class BsodScanner
 
     private static DateTime? GetDateTime(JsonElement item, string name)
     {
-        var text = GetString(item, name);
-        return ParsePowerShellDate(text);
+        return ParsePowerShellDate(GetString(item, name));
     }
 
     // Windows PowerShell's ConvertTo-Json writes a DateTime as "/Date(<milliseconds since 1970, UTC>)/".

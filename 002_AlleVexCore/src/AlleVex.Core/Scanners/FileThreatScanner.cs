@@ -410,11 +410,11 @@ public sealed class FileThreatScanner
         {
             var hasRuntimeConfig = directory.EnumerateFiles("*.runtimeconfig.json", SearchOption.TopDirectoryOnly).Any();
             var hasDepsJson = directory.EnumerateFiles("*.deps.json", SearchOption.TopDirectoryOnly).Any();
-            var dllSibling = directory.EnumerateFiles("*.dll", SearchOption.TopDirectoryOnly).Take(16).Count();
+            var dllSiblingCount = directory.EnumerateFiles("*.dll", SearchOption.TopDirectoryOnly).Take(16).Count();
 
             return hasRuntimeConfig ||
                    hasDepsJson ||
-                   dllSibling >= 8;
+                   dllSiblingCount >= 8;
         }
         catch
         {

@@ -150,19 +150,19 @@ public sealed class HardwareDiagnosticsScanner
                 "SELECT BankLabel, Manufacturer, PartNumber, Capacity, Speed, ConfiguredClockSpeed FROM Win32_PhysicalMemory");
 
             using var collection = searcher.Get();
-            foreach (var obj in collection.Cast<ManagementObject>())
-            using (obj)
+            foreach (var module in collection.Cast<ManagementObject>())
+            using (module)
             {
-                var capacityBytes = ToDouble(obj["Capacity"]);
+                var capacityBytes = ToDouble(module["Capacity"]);
 
                 modules.Add(new MemoryModuleSnapshot
                 {
-                    BankLabel = obj["BankLabel"]?.ToString() ?? "",
-                    Manufacturer = obj["Manufacturer"]?.ToString() ?? "",
-                    PartNumber = obj["PartNumber"]?.ToString()?.Trim() ?? "",
+                    BankLabel = module["BankLabel"]?.ToString() ?? "",
+                    Manufacturer = module["Manufacturer"]?.ToString() ?? "",
+                    PartNumber = module["PartNumber"]?.ToString()?.Trim() ?? "",
                     CapacityGb = capacityBytes / 1024d / 1024d / 1024d,
-                    SpeedMhz = ToInt(obj["Speed"]),
-                    ConfiguredClockSpeedMhz = ToInt(obj["ConfiguredClockSpeed"])
+                    SpeedMhz = ToInt(module["Speed"]),
+                    ConfiguredClockSpeedMhz = ToInt(module["ConfiguredClockSpeed"])
                 });
             }
         }
@@ -182,12 +182,12 @@ public sealed class HardwareDiagnosticsScanner
                 "SELECT SMBIOSBIOSVersion, ReleaseDate FROM Win32_BIOS");
 
             using var collection = searcher.Get();
-            using var obj = collection.Cast<ManagementObject>().FirstOrDefault();
+            using var bios = collection.Cast<ManagementObject>().FirstOrDefault();
 
-            if (obj is null)
+            if (bios is null)
                 return ("Unable to verify", "Unable to verify");
 
-            var releaseRaw = obj["ReleaseDate"]?.ToString() ?? "";
+            var releaseRaw = bios["ReleaseDate"]?.ToString() ?? "";
             var releaseDate = releaseRaw;
 
             try
@@ -199,7 +199,7 @@ public sealed class HardwareDiagnosticsScanner
                 // Keep raw value.
             }
 
-            return (obj["SMBIOSBIOSVersion"]?.ToString() ?? "Unknown", releaseDate);
+            return (bios["SMBIOSBIOSVersion"]?.ToString() ?? "Unknown", releaseDate);
         }
         catch
         {

@@ -145,7 +145,7 @@ public sealed class ServiceScanner
             return true;
         }
 
-        var knownPatterns = new[]
+        var knownPatterns = new (string Name, string PathFragment)[]
         {
             ("gamingservice", @"\program files\windowsapps\microsoft.gamingservices"),
             ("gaming services", @"\program files\windowsapps\microsoft.gamingservices"),
@@ -169,8 +169,8 @@ public sealed class ServiceScanner
         };
 
         return knownPatterns.Any(pattern =>
-            (lowerName.Contains(pattern.Item1) || lowerDisplayName.Contains(pattern.Item1)) &&
-            lowerPath.Contains(pattern.Item2));
+            (lowerName.Contains(pattern.Name) || lowerDisplayName.Contains(pattern.Name)) &&
+            lowerPath.Contains(pattern.PathFragment));
     }
 
     private static bool LooksLikeWindowsServiceInWrongPlace(

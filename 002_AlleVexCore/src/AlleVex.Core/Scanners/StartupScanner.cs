@@ -142,7 +142,7 @@ public sealed class StartupScanner
         string lowerName,
         string lowerCommand)
     {
-        var knownPatterns = new[]
+        var knownPatterns = new (string Name, string PathFragment)[]
         {
             ("spotify", @"\appdata\roaming\spotify\spotify.exe"),
             ("discord", @"\appdata\local\discord\"),
@@ -160,8 +160,8 @@ public sealed class StartupScanner
         };
 
         return knownPatterns.Any(pattern =>
-            lowerName.Contains(pattern.Item1) &&
-            lowerCommand.Contains(pattern.Item2));
+            lowerName.Contains(pattern.Name) &&
+            lowerCommand.Contains(pattern.PathFragment));
     }
 
     internal sealed record SuspicionResult(
