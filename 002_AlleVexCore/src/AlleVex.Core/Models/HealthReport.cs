@@ -97,7 +97,7 @@ public sealed class MonitoringTelemetrySnapshot
     public double? DiskReadMbps { get; init; }
     public double? DiskWriteMbps { get; init; }
     public double? DiskQueueLength { get; init; }
-    public List<AlleVex.Core.Services.ProcessMemoryEvidence> TopProcessMemory { get; init; } = [];
+    public List<ProcessMemoryEvidence> TopProcessMemory { get; init; } = [];
     public string MemoryCollectionError { get; init; } = "";
     public int? ForegroundProcessId { get; init; }
     public string ForegroundProcess { get; init; } = "";
@@ -119,7 +119,7 @@ public sealed class MonitoringSnapshot
 {
     public bool IsConfigured { get; init; }
     public string StoragePath { get; init; } = "";
-    public int IntervalSeconds { get; init; } = 5;
+    public int IntervalSeconds { get; init; } = MonitoringModeService.IntervalSeconds;
     public int MaxSamples { get; init; }
     public bool LastSessionEndedCleanly { get; init; }
     public bool TelemetryEndedAbruptly { get; init; }

@@ -22,7 +22,7 @@ public sealed class DiagnosticScoreEngine
         WindowsIntegritySnapshot integrity)
     {
         var notes = new List<string>();
-        int stability = 100, hardware = 100, storage = 100, drivers = 100, security_score = 100, windowsIntegrity = 100;
+        int stability = 100, hardware = 100, storage = 100, drivers = 100, securityScore = 100, windowsIntegrity = 100;
 
         var crashIncidentClusters = crash.Incidents.Count(i => i.IncidentType is CrashIncidentType.CrashCluster or CrashIncidentType.GameCrashCluster);
         var applicationFaultGroups = stabilityEvents
@@ -96,42 +96,42 @@ public sealed class DiagnosticScoreEngine
             processes.Any(IsKnownSimulation) ||
             fileThreats.Any(f => IsKnownSimulationPath(f.FilePath));
 
-        security_score -= Math.Min(24, activeHighRiskIndicators * 7);
-        security_score -= Math.Min(4, historicalCommandFindings);
+        securityScore -= Math.Min(24, activeHighRiskIndicators * 7);
+        securityScore -= Math.Min(4, historicalCommandFindings);
 
         if (security.RealTimeProtectionEnabled == false)
         {
-            security_score -= 20;
+            securityScore -= 20;
         }
 
         if (security.DefenderServiceEnabled == false)
         {
-            security_score -= 20;
+            securityScore -= 20;
         }
 
         if (security.AntivirusEnabled == false)
         {
-            security_score -= 20;
+            securityScore -= 20;
         }
 
         if (security.BehaviorMonitorEnabled == false)
         {
-            security_score -= 10;
+            securityScore -= 10;
         }
 
         if (security.FirewallDomainEnabled == false)
         {
-            security_score -= 8;
+            securityScore -= 8;
         }
 
         if (security.FirewallPrivateEnabled == false)
         {
-            security_score -= 10;
+            securityScore -= 10;
         }
 
         if (security.FirewallPublicEnabled == false)
         {
-            security_score -= 15;
+            securityScore -= 15;
         }
 
         if (integrity.Checks.Any(c => c.WasExecuted && c.ExitCode != 0)) windowsIntegrity -= 20;
@@ -140,13 +140,13 @@ public sealed class DiagnosticScoreEngine
         hardware = Clamp(hardware);
         storage = Clamp(storage);
         drivers = Clamp(drivers);
-        security_score = Clamp(security_score);
+        securityScore = Clamp(securityScore);
         windowsIntegrity = Clamp(windowsIntegrity);
 
         var overall = Clamp((int)Math.Round(
             stability * 0.24 +
             hardware * 0.18 +
-            security_score * 0.20 +
+            securityScore * 0.20 +
             storage * 0.14 +
             drivers * 0.14 +
             windowsIntegrity * 0.10));
@@ -167,7 +167,7 @@ public sealed class DiagnosticScoreEngine
             OverallHealth = overall,
             Stability = stability,
             Hardware = hardware,
-            Security = security_score,
+            Security = securityScore,
             Storage = storage,
             Drivers = drivers,
             WindowsIntegrity = windowsIntegrity,

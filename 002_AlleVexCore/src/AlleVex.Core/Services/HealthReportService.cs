@@ -148,7 +148,6 @@ public sealed class HealthReportService
             }));
 
         var scores = _scoreEngine.Calculate(issues, stabilityEvents, physicalDisks, driverIssues, fileThreats, malwareArtifacts, deepPersistenceFindings, processes, securityStatus, crashInvestigation, windowsIntegrity);
-        var score = scores.OverallHealth;
 
         var result = new HealthReport
         {
@@ -171,7 +170,7 @@ public sealed class HealthReportService
             SecurityStatus = securityStatus,
             RootCauses = rootCauses,
             Issues = issues,
-            HealthScore = score,
+            HealthScore = scores.OverallHealth,
             Scores = scores,
             IsRunningAsAdministrator = isRunningAsAdministrator,
             DeepPersistenceFindings = deepPersistenceFindings,
@@ -1104,7 +1103,7 @@ public sealed class HealthReportService
         var realBsods = bsodDumps.Where(b => !string.IsNullOrWhiteSpace(b.BugCheckCode)).ToList();
         if (realBsods.Count > 0)
         {
-            var groups = realBsods.GroupBy(b => new { b.BugCheckCode, b.BugCheckName, b.ProbableCategory })
+            var mostFrequentBugCheck = realBsods.GroupBy(b => new { b.BugCheckCode, b.BugCheckName, b.ProbableCategory })
                 .Select(g => new
                 {
                     g.Key.BugCheckCode,
@@ -1119,10 +1118,10 @@ public sealed class HealthReportService
             findings.Add(new RootCauseSnapshot
             {
                 Category = "Blue screen / bugcheck",
-                Confidence = groups.Count >= 2 ? "High" : "Medium",
-                Summary = $"Detected {groups.BugCheckName} ({groups.BugCheckCode}).",
-                Evidence = $"Found {groups.Count} matching BSOD event(s). Category: {groups.ProbableCategory}. Latest dump/event: {groups.Latest.TimeCreated?.ToString("yyyy-MM-dd HH:mm") ?? "Unknown"}.",
-                RecommendedAction = groups.Latest.RecommendedAction
+                Confidence = mostFrequentBugCheck.Count >= 2 ? "High" : "Medium",
+                Summary = $"Detected {mostFrequentBugCheck.BugCheckName} ({mostFrequentBugCheck.BugCheckCode}).",
+                Evidence = $"Found {mostFrequentBugCheck.Count} matching BSOD event(s). Category: {mostFrequentBugCheck.ProbableCategory}. Latest dump/event: {mostFrequentBugCheck.Latest.TimeCreated?.ToString("yyyy-MM-dd HH:mm") ?? "Unknown"}.",
+                RecommendedAction = mostFrequentBugCheck.Latest.RecommendedAction
             });
         }
 
@@ -1143,9 +1142,9 @@ public sealed class HealthReportService
         var warningTemps = temperatures.Where(t => t.IsWarning).ToList();
         var failingDisks = physicalDisks.Where(d => d.IsWarning).ToList();
 
-        var concretePersistence = fileThreats.Count(f => f.IsSuspicious && !f.SuspicionConfidence.Equals("Low", StringComparison.OrdinalIgnoreCase));
+        var concreteSuspiciousFiles = fileThreats.Count(f => f.IsSuspicious && !f.SuspicionConfidence.Equals("Low", StringComparison.OrdinalIgnoreCase));
         var lowConfidenceFiles = fileThreats.Count(f => f.IsSuspicious && f.SuspicionConfidence.Equals("Low", StringComparison.OrdinalIgnoreCase));
-        var persistentMalwareArtifacts = malwareArtifacts.Count(a => a.IsSuspicious
+        var selfTestArtifacts = malwareArtifacts.Count(a => a.IsSuspicious
             && (a.FilePath.Contains("AlleVex-SelfTest", StringComparison.OrdinalIgnoreCase)
              || a.FilePath.Contains("AlleVex_SafeThreatSimulator", StringComparison.OrdinalIgnoreCase)
              || a.FilePath.Contains("AlleVex_SafeMalwareSimulator", StringComparison.OrdinalIgnoreCase)
@@ -1253,9 +1252,9 @@ public sealed class HealthReportService
             });
         }
 
-        var concerningPersistence = concretePersistence + concreteMalwareArtifacts + suspiciousProcesses + persistenceFindings + defenderThreatCount;
-        var detectedSelfTestItems = selfTestProcesses + persistentMalwareArtifacts;
-        if (detectedSelfTestItems > 0 && concerningPersistence == 0)
+        var concerningIndicators = concreteSuspiciousFiles + concreteMalwareArtifacts + suspiciousProcesses + persistenceFindings + defenderThreatCount;
+        var detectedSelfTestItems = selfTestProcesses + selfTestArtifacts;
+        if (detectedSelfTestItems > 0 && concerningIndicators == 0)
         {
             findings.Add(new RootCauseSnapshot
             {
@@ -1267,10 +1266,10 @@ public sealed class HealthReportService
             });
         }
 
-        if (concerningPersistence > 0)
+        if (concerningIndicators > 0)
         {
             var evidence = new List<string>();
-            if (concretePersistence > 0) evidence.Add($"{concretePersistence} medium/high-confidence suspicious file(s)");
+            if (concreteSuspiciousFiles > 0) evidence.Add($"{concreteSuspiciousFiles} medium/high-confidence suspicious file(s)");
             if (lowConfidenceFiles > 0) evidence.Add($"{lowConfidenceFiles} low-confidence file note(s)");
             if (concreteMalwareArtifacts > 0) evidence.Add($"{concreteMalwareArtifacts} malware/simulator artifact(s)");
             if (suspiciousProcesses > 0) evidence.Add($"{suspiciousProcesses} suspicious running process(es)");
@@ -1282,7 +1281,7 @@ public sealed class HealthReportService
                 Category = persistenceFindings > 0 || services.Any(s => s.IsSuspicious) || scheduledTasks.Any(t => t.IsSuspicious)
                     ? "Possible suspicious files or malware persistence"
                     : (defenderThreatCount > 0 ? "Confirmed Microsoft Defender threat" : "Possible suspicious files or malware indicators"),
-                Confidence = persistenceFindings > 0 || concreteMalwareArtifacts >= 2 || suspiciousProcesses >= 2 ? "High" : (defenderThreatCount > 0 || concerningPersistence > 1 ? "Medium" : "Low"),
+                Confidence = persistenceFindings > 0 || concreteMalwareArtifacts >= 2 || suspiciousProcesses >= 2 ? "High" : (defenderThreatCount > 0 || concerningIndicators > 1 ? "Medium" : "Low"),
                 Summary = persistenceFindings > 0 || services.Any(s => s.IsSuspicious) || scheduledTasks.Any(t => t.IsSuspicious)
                     ? "Suspicious files/artifacts and persistence-style indicators were found."
                     : (defenderThreatCount > 0 ? "Microsoft Defender recorded a concrete malware detection/remediation event." : "Potential malware-style indicators were found, but no startup/service/task persistence was confirmed."),

@@ -187,14 +187,14 @@ public sealed class StartupActionService
 
     private static async Task<string> QueryServiceStartModeAsync(string serviceName)
     {
-        var output = await RunProcessAsync(
+        var result = await RunProcessAsync(
             "powershell.exe",
             "-NoProfile",
             "-ExecutionPolicy",
             "Bypass",
             "-Command",
             $"(Get-CimInstance Win32_Service -Filter 'Name=''{EscapePowerShellString(serviceName)}''').StartMode");
-        return NormalizeServiceStartMode(output.Output.Trim());
+        return NormalizeServiceStartMode(result.Output.Trim());
     }
 
     private static Task ConfigureServiceAsync(string serviceName, string startMode)
