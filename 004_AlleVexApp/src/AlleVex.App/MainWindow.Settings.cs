@@ -301,7 +301,7 @@ public partial class MainWindow : Window
 
     private static bool IsAppStartupEnabled()
     {
-        var query = RunProcessHidden("schtasks.exe", "/Query /TN \"AlleVex App\"", 10);
+        var query = RunProcessHidden("schtasks.exe", $"/Query /TN \"{AppStartupTaskName}\"", 10);
         if (query.ExitCode == 0)
         {
             return true;
@@ -319,7 +319,7 @@ public partial class MainWindow : Window
 
         if (!enabled)
         {
-            RunProcessHidden("schtasks.exe", "/Delete /TN \"AlleVex App\" /F", 20);
+            RunProcessHidden("schtasks.exe", $"/Delete /TN \"{AppStartupTaskName}\" /F", 20);
             runKey.DeleteValue(AppRunValueName, throwOnMissingValue: false);
             return;
         }
