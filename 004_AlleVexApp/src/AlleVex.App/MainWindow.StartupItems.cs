@@ -13,7 +13,6 @@ using System.Windows.Documents;
 using System.Windows.Media.Animation;
 using AlleVex.Core.Services;
 using AlleVex.Core.Models;
-using AlleVex.Core.Helpers;
 using AlleVex.Core.HardwareValidation;
 namespace AlleVex.App;
 
@@ -22,78 +21,33 @@ namespace AlleVex.App;
 /// </summary>
 public partial class MainWindow : Window
 {
-	private sealed partial class MainWindowFilters
-	{
-		internal static readonly MainWindowFilters Instance = new MainWindowFilters();
-
-		internal bool HasTests(HardwareCategoryOption option)
-		{
-			return option.TestIds.Count > 0;
-		}
-
-		internal IEnumerable<string> GetTestIds(HardwareCategoryOption option)
-		{
-			return option.TestIds;
-		}
-
-		internal string FormatCategoryLabel(HardwareCategoryOption option)
-		{
-			return "- " + option.Label;
-		}
-
-		internal EventGroupCount<string, int> BuildKeyCount(IGrouping<string, EventLogSnapshot> g)
-		{
-			return new EventGroupCount<string, int>(g.Key, g.Count());
-		}
-
-		internal int SelectCount(EventGroupCount<string, int> g)
-		{
-			return g.Count;
-		}
-
-		internal bool HasAtLeastTwo(EventGroupCount<string, int> g)
-		{
-			return g.Count >= 2;
-		}
-
-		internal bool IsArtifactSuspicious(MalwareArtifactSnapshot a)
-		{
-			return a.IsSuspicious;
-		}
-
-		internal bool IsFileSuspicious(FileThreatSnapshot f)
-		{
-			return f.IsSuspicious;
-		}
-	}
-
 	private async void DisableStartupImpact_Click(object sender, RoutedEventArgs e)
 	{
-		if (!(sender is Button button) || !(button.Tag is StartupImpactSnapshot startupImpactSnapshot))
+		if (!(sender is Button button) || !(button.Tag is StartupImpactSnapshot impact))
 		{
 			return;
 		}
-		string text = startupImpactSnapshot.ActionKind switch
+		string kindWarning = impact.ActionKind switch
 		{
 			"Service" => "\n\nThis is a Windows service. Disabling the wrong service can break app features, updaters, VPNs, game launchers, drivers, or hardware utilities.",
 			"ScheduledTask" => "\n\nThis is a scheduled task. Disabling it can stop app updates or background maintenance.",
 			_ => "",
 		};
-		if (MessageBox.Show($"Disable this startup item?\n\nName: {startupImpactSnapshot.Name}\nSource: {startupImpactSnapshot.Source}\n\n{startupImpactSnapshot.Reason}{text}", "Disable Startup Item", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
+		if (MessageBox.Show($"Disable this startup item?\n\nName: {impact.Name}\nSource: {impact.Source}\n\n{impact.Reason}{kindWarning}", "Disable Startup Item", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
 		{
 			return;
 		}
-		StartupManagementStatusText.Text = "Disabling " + startupImpactSnapshot.Name + "...";
-		StartupActionResult result = await _startupActionService.DisableAsync(startupImpactSnapshot);
+		StartupManagementStatusText.Text = "Disabling " + impact.Name + "...";
+		StartupActionResult result = await _startupActionService.DisableAsync(impact);
 		StartupManagementStatusText.Text = result.Message;
 		RefreshDisabledStartupList();
-		MessageBox.Show(result.Message, result.Success ? "Startup Item Disabled" : "Startup Action Failed", MessageBoxButton.OK, result.Success ? MessageBoxImage.Asterisk : MessageBoxImage.Hand);
+		MessageBox.Show(result.Message, result.Success ? "Startup Item Disabled" : "Startup Action Failed", MessageBoxButton.OK, result.Success ? MessageBoxImage.Information : MessageBoxImage.Error);
 	}
 
 	private async void HardwareStartSelected_Click(object sender, RoutedEventArgs e)
 	{
-		List<HardwareCategoryOption> selectedOptions = SelectedHardwareOptions().Where(MainWindowFilters.Instance.HasTests).ToList();
-		List<string> testIds = selectedOptions.SelectMany(MainWindowFilters.Instance.GetTestIds).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+		List<HardwareCategoryOption> selectedOptions = SelectedHardwareOptions().Where(option => option.TestIds.Count > 0).ToList();
+		List<string> testIds = selectedOptions.SelectMany(option => option.TestIds).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 		if (testIds.Count == 0)
 		{
 			return;
@@ -104,25 +58,25 @@ public partial class MainWindow : Window
 			return;
 		}
 		Enum.TryParse((HardwareProfileComboBox.SelectedItem as ComboBoxItem)?.Content?.ToString() ?? "Quick", out HardwareValidationProfile profile);
-		string resultRemarks = string.Join(Environment.NewLine, selectedOptions.Select(MainWindowFilters.Instance.FormatCategoryLabel));
+		string consentText = string.Join(Environment.NewLine, selectedOptions.Select(option => "- " + option.Label));
 		bool allowStorageWrite = HardwareStorageWriteCheckBox.IsChecked == true;
-		await StartHardwareValidationAsync(profile, new List<HardwareComponent>(), "Selected Hardware Validation", resultRemarks, allowStorageWrite, combinedLoad, testIds);
+		await StartHardwareValidationAsync(profile, new List<HardwareComponent>(), "Selected Hardware Validation", consentText, allowStorageWrite, combinedLoad, testIds);
 	}
 
 	private async void RestoreStartupItem_Click(object sender, RoutedEventArgs e)
 	{
-		if (!(sender is Button button) || !(button.Tag is DisabledStartupActionSnapshot disabledStartupActionSnapshot))
+		if (!(sender is Button button) || !(button.Tag is DisabledStartupActionSnapshot item))
 		{
 			return;
 		}
-		if (MessageBox.Show("Restore this startup item?\n\nName: " + disabledStartupActionSnapshot.Name + "\nSource: " + disabledStartupActionSnapshot.Source, "Restore Startup Item", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+		if (MessageBox.Show("Restore this startup item?\n\nName: " + item.Name + "\nSource: " + item.Source, "Restore Startup Item", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
 		{
 			return;
 		}
-		StartupManagementStatusText.Text = "Restoring " + disabledStartupActionSnapshot.Name + "...";
-		StartupActionResult result = await _startupActionService.RestoreAsync(disabledStartupActionSnapshot);
+		StartupManagementStatusText.Text = "Restoring " + item.Name + "...";
+		StartupActionResult result = await _startupActionService.RestoreAsync(item);
 		StartupManagementStatusText.Text = result.Message;
 		RefreshDisabledStartupList();
-		MessageBox.Show(result.Message, result.Success ? "Startup Item Restored" : "Startup Restore Failed", MessageBoxButton.OK, result.Success ? MessageBoxImage.Asterisk : MessageBoxImage.Hand);
+		MessageBox.Show(result.Message, result.Success ? "Startup Item Restored" : "Startup Restore Failed", MessageBoxButton.OK, result.Success ? MessageBoxImage.Information : MessageBoxImage.Error);
 	}
 }

@@ -1,3 +1,0 @@
-namespace AlleVex.Core.Helpers;
-
-public sealed record EventGroupCount<TKey, TValue>(TKey Key, TValue Count);
