@@ -172,7 +172,7 @@ namespace AlleVex.App
 
         private static void OnDispatcherUnhandledException(
             object sender,
-            System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
+            DispatcherUnhandledExceptionEventArgs e)
         {
             WriteCrashLog(e.Exception);
 

@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using AlleVex.Core.HardwareValidation;
 using AlleVex.Core.Models;
 using AlleVex.Core.Services;
 using Microsoft.Win32;
@@ -25,10 +26,10 @@ public partial class MainWindow : Window
             MessageBoxImage.Question) == MessageBoxResult.Yes;
 
         await StartHardwareValidationAsync(
-            AlleVex.Core.HardwareValidation.HardwareValidationProfile.Custom,
-            new List<AlleVex.Core.HardwareValidation.HardwareComponent>
+            HardwareValidationProfile.Custom,
+            new List<HardwareComponent>
             {
-                AlleVex.Core.HardwareValidation.HardwareComponent.Storage,
+                HardwareComponent.Storage,
             },
             "Storage Validation",
             "This will check storage health signals and Windows storage events. Temporary writes only run if you allowed them.",
@@ -38,10 +39,10 @@ public partial class MainWindow : Window
     private async void HardwareGpuButton_Click(object sender, RoutedEventArgs e)
     {
         await StartHardwareValidationAsync(
-            AlleVex.Core.HardwareValidation.HardwareValidationProfile.Custom,
-            new List<AlleVex.Core.HardwareValidation.HardwareComponent>
+            HardwareValidationProfile.Custom,
+            new List<HardwareComponent>
             {
-                AlleVex.Core.HardwareValidation.HardwareComponent.GpuCore,
+                HardwareComponent.GpuCore,
             },
             "GPU Validation",
             "This checks whether a supported deterministic GPU validation backend is available. Unsupported GPU tests return Unable to verify instead of a false pass/fail.");
@@ -50,10 +51,10 @@ public partial class MainWindow : Window
     private async void HardwareVramButton_Click(object sender, RoutedEventArgs e)
     {
         await StartHardwareValidationAsync(
-            AlleVex.Core.HardwareValidation.HardwareValidationProfile.Custom,
-            new List<AlleVex.Core.HardwareValidation.HardwareComponent>
+            HardwareValidationProfile.Custom,
+            new List<HardwareComponent>
             {
-                AlleVex.Core.HardwareValidation.HardwareComponent.GpuVram,
+                HardwareComponent.GpuVram,
             },
             "VRAM Validation",
             "This checks whether a supported VRAM pattern/readback backend is available. Unsupported VRAM tests return Unable to verify instead of a false pass/fail.");
@@ -62,10 +63,10 @@ public partial class MainWindow : Window
     private async void HardwareThermalButton_Click(object sender, RoutedEventArgs e)
     {
         await StartHardwareValidationAsync(
-            AlleVex.Core.HardwareValidation.HardwareValidationProfile.Custom,
-            new List<AlleVex.Core.HardwareValidation.HardwareComponent>
+            HardwareValidationProfile.Custom,
+            new List<HardwareComponent>
             {
-                AlleVex.Core.HardwareValidation.HardwareComponent.Thermal,
+                HardwareComponent.Thermal,
             },
             "Thermal Validation",
             "This reads available temperature/safety telemetry. Unavailable sensor values are stored as null, not zero.");
@@ -85,10 +86,10 @@ public partial class MainWindow : Window
         }
 
         await StartHardwareValidationAsync(
-            AlleVex.Core.HardwareValidation.HardwareValidationProfile.Custom,
-            new List<AlleVex.Core.HardwareValidation.HardwareComponent>
+            HardwareValidationProfile.Custom,
+            new List<HardwareComponent>
             {
-                AlleVex.Core.HardwareValidation.HardwareComponent.PowerDelivery,
+                HardwareComponent.PowerDelivery,
             },
             "Power Delivery Investigation",
             "This investigation is conservative and will not claim PSU failure without comparative evidence.",
@@ -129,8 +130,8 @@ public partial class MainWindow : Window
     }
 
     private async Task StartHardwareValidationAsync(
-        AlleVex.Core.HardwareValidation.HardwareValidationProfile profile,
-        List<AlleVex.Core.HardwareValidation.HardwareComponent> components,
+        HardwareValidationProfile profile,
+        List<HardwareComponent> components,
         string displayName,
         string consentText,
         bool allowStorageWrite = false,
@@ -153,7 +154,7 @@ public partial class MainWindow : Window
         }
 
         _hardwareValidationCts?.Cancel();
-        var cancellation = new System.Threading.CancellationTokenSource();
+        var cancellation = new CancellationTokenSource();
         _hardwareValidationCts = cancellation;
 
         HardwareStopButton.IsEnabled = true;
@@ -161,15 +162,15 @@ public partial class MainWindow : Window
         HardwareLabLogTextBox.Text = "";
         HardwareLabStatusText.Text = "Starting validation...";
 
-        var options = new AlleVex.Core.HardwareValidation.HardwareValidationOptions
+        var options = new HardwareValidationOptions
         {
             Profile = profile,
             Components = components,
             SelectedTestIds = selectedTestIds ?? new List<string>(),
-            DurationMinutes = profile == AlleVex.Core.HardwareValidation.HardwareValidationProfile.Quick ? 5 : 20,
-            RepeatCount = profile == AlleVex.Core.HardwareValidation.HardwareValidationProfile.Extended ? 3 : 1,
-            RamAllocationPercent = profile == AlleVex.Core.HardwareValidation.HardwareValidationProfile.Quick ? 10 : 40,
-            VramAllocationPercent = profile == AlleVex.Core.HardwareValidation.HardwareValidationProfile.Quick ? 25 : 50,
+            DurationMinutes = profile == HardwareValidationProfile.Quick ? 5 : 20,
+            RepeatCount = profile == HardwareValidationProfile.Extended ? 3 : 1,
+            RamAllocationPercent = profile == HardwareValidationProfile.Quick ? 10 : 40,
+            VramAllocationPercent = profile == HardwareValidationProfile.Quick ? 25 : 50,
             AllowStorageWriteTest = allowStorageWrite,
             AllowCombinedCpuGpuPowerTest = allowCombinedPower,
             RequireIsolatedWorker = true,
@@ -177,7 +178,7 @@ public partial class MainWindow : Window
             ConfigurationId = $"config-{DateTime.Now:yyyyMMdd-HHmmss}",
         };
 
-        var progress = new Progress<AlleVex.Core.HardwareValidation.HardwareTestProgress>(p =>
+        var progress = new Progress<HardwareTestProgress>(p =>
         {
             HardwareLabProgressBar.Value = Math.Clamp(p.Percent, 0d, 100d);
             HardwareLabStatusText.Text = $"{p.DisplayName} - {p.Phase} - {p.Percent:0}%";
@@ -264,7 +265,7 @@ public partial class MainWindow : Window
         for (var i = 0; i < childCount; i++)
         {
             var child = VisualTreeHelper.GetChild(parent, i);
-            if (child is System.Windows.Controls.TextBlock textBlock)
+            if (child is TextBlock textBlock)
             {
                 textBlock.Foreground = brush;
             }

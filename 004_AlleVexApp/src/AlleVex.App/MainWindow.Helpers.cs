@@ -12,7 +12,7 @@ public partial class MainWindow : Window
     private static readonly Brush InactiveSidebarBrush = new SolidColorBrush(Color.FromRgb(18, 18, 18));
     private static readonly Brush ActiveTextBrush = new SolidColorBrush(Color.FromRgb(10, 10, 10));
     private static readonly Brush InactiveTextBrush = new SolidColorBrush(Color.FromRgb(214, 211, 203));
-    private sealed partial class HardwareCategoryOption
+    private sealed class HardwareCategoryOption
     {
         public static readonly HardwareCategoryOption None = new("None", Array.Empty<string>(), null);
 

@@ -10,8 +10,8 @@ public partial class MainWindow
     {
         var criticalCount = report.Issues.Count(i => i.Severity == HealthSeverity.Critical);
         var warningCount = report.Issues.Count(i => i.Severity == HealthSeverity.Warning);
-        var startupAnalytics = report.StartupEntries.Where(s => s.IsSuspicious).GroupBy(s => new { s.Name, s.Command, s.Source }).Count();
-        var servicesAnalytics = report.Services.Where(s => s.IsSuspicious).GroupBy(s => new { s.Name, s.FilePath, s.SuspicionReason }).Count();
+        var startup = report.StartupEntries.Where(s => s.IsSuspicious).GroupBy(s => new { s.Name, s.Command, s.Source }).Count();
+        var services = report.Services.Where(s => s.IsSuspicious).GroupBy(s => new { s.Name, s.FilePath, s.SuspicionReason }).Count();
         var tasks = report.ScheduledTasks.Where(t => t.IsSuspicious).GroupBy(t => new { t.TaskName, t.TaskPath, t.Command, t.Arguments }).Count();
         var network = report.NetworkConnections.Where(n => n.IsSuspicious).GroupBy(n => new { n.ProcessName, n.RemoteAddress, n.RemotePort, n.SuspicionReason }).Count();
         var hosts = report.HostsEntries.Where(h => h.IsSuspicious).GroupBy(h => new { h.HostName, h.IpAddress, h.SuspicionReason }).Count();
@@ -31,7 +31,7 @@ public partial class MainWindow
             e.EventId is 18 or 19 or 47);
         IssuesMetricText.Text = $"{criticalCount}C / {warningCount}W";
         DrivesMetricText.Text = report.Disks.Count(d => d.IsReady).ToString();
-        var detections = report.FileThreats.Where(f => f.IsSuspicious && !IsKnownSimulationPath(f.FilePath) && !f.SuspicionConfidence.Equals("Low", StringComparison.OrdinalIgnoreCase)).Count() + report.Processes.Count(p => p.IsSuspicious && !IsKnownSimulationPath(p.FilePath) && !p.SuspicionReason.Contains("threat-simulation", StringComparison.OrdinalIgnoreCase)) + startupAnalytics + servicesAnalytics + tasks + network + hosts + securityAlerts;
+        var detections = report.FileThreats.Where(f => f.IsSuspicious && !IsKnownSimulationPath(f.FilePath) && !f.SuspicionConfidence.Equals("Low", StringComparison.OrdinalIgnoreCase)).Count() + report.Processes.Count(p => p.IsSuspicious && !IsKnownSimulationPath(p.FilePath) && !p.SuspicionReason.Contains("threat-simulation", StringComparison.OrdinalIgnoreCase)) + startup + services + tasks + network + hosts + securityAlerts;
         SecurityMetricText.Text = detections.ToString();
         ShutdownMetricText.Text = shutdownEvents.ToString();
         CrashMetricText.Text = $"{appCrashes + dotnetCrashes + bsods}";

@@ -11,7 +11,7 @@ namespace AlleVex.App;
 
 public partial class MainWindow : Window
 {
-    private void ApplyReportToUi(AlleVex.Core.Models.HealthReport report)
+    private void ApplyReportToUi(HealthReport report)
     {
         try
         {
@@ -45,7 +45,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void ApplyInsightsPage(AlleVex.Core.Models.HealthReport report)
+    private void ApplyInsightsPage(HealthReport report)
     {
         var insights = report.DiagnosticInsights;
         var trend = insights.Trend;
@@ -104,12 +104,12 @@ public partial class MainWindow : Window
             return;
         }
 
-        var ok = MessageBox.Show(
+        var confirmation = MessageBox.Show(
             $"Disable {impact.Name} from startup?\n\nSource: {impact.Source}\n\nGarreto will save the original value, disable it, then reread the same item to verify it is shown as disabled. The item can be restored from the Startup list below at any time.",
             "Disable startup item",
             MessageBoxButton.OKCancel,
             MessageBoxImage.Warning);
-        if (ok != MessageBoxResult.OK)
+        if (confirmation != MessageBoxResult.OK)
             return;
 
         var priorText = DisableStartupImpactButton.Content?.ToString() ?? "Disable";
@@ -203,7 +203,7 @@ public partial class MainWindow : Window
         StartupOpenLocationButton.IsEnabled = false;
     }
 
-    private void ApplyCrashInvestigationPage(AlleVex.Core.Models.HealthReport report)
+    private void ApplyCrashInvestigationPage(HealthReport report)
     {
         var crash = report.CrashInvestigation;
         var primary = crash.PrimaryIncident;
@@ -262,10 +262,10 @@ public partial class MainWindow : Window
             return;
         }
 
-        var ok = MessageBox.Show(
+        var confirmation = MessageBox.Show(
             $"Restore {item.Name} to startup?\n\nSource: {item.Source}\n\nGarreto writes the saved original value back and verifies it by reading the item again.",
             "Restore startup item", MessageBoxButton.OKCancel, MessageBoxImage.Warning);
-        if (ok != MessageBoxResult.OK)
+        if (confirmation != MessageBoxResult.OK)
             return;
 
         var priorText = RestoreStartupItemButton.Content?.ToString() ?? "Restore selected";

@@ -12,21 +12,21 @@ public partial class MainWindow : Window
 {
     private static void AppendMonitoringMode(StringBuilder builder, HealthReport report)
     {
-        var m = report.Monitoring;
+        var monitoring = report.Monitoring;
         builder.AppendLine("MONITORING MODE");
         builder.AppendLine("---------------");
-        builder.AppendLine($"Backend configured: {m.IsConfigured}");
-        builder.AppendLine($"Telemetry ended abruptly: {m.TelemetryEndedAbruptly}");
-        builder.AppendLine($"Storage path: {m.StoragePath}");
+        builder.AppendLine($"Backend configured: {monitoring.IsConfigured}");
+        builder.AppendLine($"Telemetry ended abruptly: {monitoring.TelemetryEndedAbruptly}");
+        builder.AppendLine($"Storage path: {monitoring.StoragePath}");
         builder.AppendLine("UI controls: Install/enable autostart, start service, stop service, clear history, open log folder, interval status, latest sample, buffer size and service status are available on the Monitoring page.");
-        if (m.LastSampleBeforeShutdown is not null)
+        if (monitoring.LastSampleBeforeShutdown is not null)
         {
-            var last = m.LastSampleBeforeShutdown;
+            var last = monitoring.LastSampleBeforeShutdown;
             builder.AppendLine($"Last sample: {last.Timestamp:yyyy-MM-dd HH:mm:ss}");
             builder.AppendLine($"RAM usage: {last.RamUsageGb:0.##} GB | Foreground: {last.ForegroundProcess} | Top external CPU process: {ValueOr(last.TopExternalCpuProcess, last.TopCpuProcess)} | Garreto monitoring overhead: {last.GarretoMonitoringOverheadPercent?.ToString("0.##") ?? "Unavailable"} | Top memory: {last.TopMemoryProcess}");
             builder.AppendLine($"GPU usage: {FormatNullable(last.GpuUsagePercent, "%")} | GPU temp: {FormatNullable(last.GpuTemperatureCelsius, "C")} | Hotspot: {FormatNullable(last.GpuHotspotTemperatureCelsius, "C")} | VRAM temp: {FormatNullable(last.GpuMemoryJunctionTemperatureCelsius, "C")} | GPU clock: {FormatNullable(last.GpuClockMhz, " MHz")} | GPU power: {FormatNullable(last.GpuPowerUsageWatts, " W")}");
         }
-        foreach (var note in m.Notes) builder.AppendLine($"Note: {note}");
+        foreach (var note in monitoring.Notes) builder.AppendLine($"Note: {note}");
         builder.AppendLine();
     }
 

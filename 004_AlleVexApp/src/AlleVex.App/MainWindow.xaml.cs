@@ -142,14 +142,14 @@ public partial class MainWindow : Window
     {
         try
         {
-            var statusPath = System.IO.Path.Combine(MonitoringModeService.GetMonitoringFolder(), "event-evidence-status.json");
-            if (!System.IO.File.Exists(statusPath))
+            var statusPath = Path.Combine(MonitoringModeService.GetMonitoringFolder(), "event-evidence-status.json");
+            if (!File.Exists(statusPath))
             {
                 EventEvidenceStatusText.Text = "Windows event evidence: no collector status yet. The monitoring service must be version 1.1.4 or later.";
                 return;
             }
 
-            using var document = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(statusPath));
+            using var document = JsonDocument.Parse(File.ReadAllText(statusPath));
             var root = document.RootElement;
             var checkedAt = root.GetProperty("CheckedAt").GetDateTime();
             var errors = root.GetProperty("Errors").EnumerateObject().Select(error => error.Name + ": " + error.Value.GetString()).ToList();
@@ -249,9 +249,8 @@ public partial class MainWindow : Window
         {
             await Task.Run(() =>
             {
-                var monitoringFolder = MonitoringModeService.GetBaseFolder();
-                var service = new SupportBundleService();
-                service.Save(monitoringFolder, dialog.FileName);
+                var baseFolder = MonitoringModeService.GetBaseFolder();
+                new SupportBundleService().Save(baseFolder, dialog.FileName);
             });
             MessageBox.Show(
                 this,

@@ -20,7 +20,7 @@ public partial class StartupWindow : Window
 	{
 		try
 		{
-			base.Icon = new BitmapImage(new Uri("pack://application:,,,/Assets/AlleVex.ico", UriKind.Absolute));
+			Icon = new BitmapImage(new Uri("pack://application:,,,/Assets/AlleVex.ico", UriKind.Absolute));
 		}
 		catch
 		{
